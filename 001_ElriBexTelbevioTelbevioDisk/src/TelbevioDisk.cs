@@ -239,6 +239,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
             con.HttpVersion = setting.UseHttpVersion;
 
             con.UserToLower = setting.UserToLower;
+            con.UploadDivideSize = setting.UploadDivideSize;
 
             if (setting.IsAuthentication)
             {
@@ -476,7 +477,8 @@ namespace ElriBex.Telbevio.TelbevioDisk
             context.SetTime(now, now);
             string localPath = CreateTempFile();
 
-            context.SetStream(localPath, new FileStream(localPath, FileMode.Open, FileAccess.ReadWrite));
+            // Shared for writing as in CreateTempFileForAppend, so Upload can open and lock the file under Mono.
+            context.SetStream(localPath, new FileStream(localPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
 
             context.ContentsUpdated = true;
             context.WriteMode = true;
@@ -1210,7 +1212,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                     }
                     else
                     {
-                        context.LockDiscovery = lockCtl.Lock(context.LockDiscovery, davFilename, scope, access, share, info.InfoId, info.ProcessId);
+                        context.LockDiscovery = lockCtl.Lock(context.LockDiscovery, davFilename, scope, (LockFileAccess)access, (LockFileShare)share, info.InfoId, info.ProcessId);
                         context.Locked = true;
                     }
                 }

@@ -342,7 +342,8 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 
 					FileInfo finfo = new FileInfo(localPath);
 					fileSize = finfo.Length;
-					localFileStream = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+					// Opened for writing too: Mono can lock only a handle that may write.
+					localFileStream = new FileStream(localPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 					// Locks the whole file against writers for as long as it is being read.
 					localFileStream.Lock(0, localFileStream.Length);
 					localFileStream.Seek(0, SeekOrigin.Begin);
@@ -566,22 +567,22 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 								string refusalExtension = webe.Response.Headers.Get("X-NG-REFUSAL-EXTENSION");
 								if (String.IsNullOrEmpty(refusalExtension))
 								{
-									e = new PutException(localPath, ResourceMessage.GetMessage(typeof(UploadThread), 2), e);
+									e = new PutException(localPath, ResourceMessage.GetMessage(typeof(Upload), 2), e);
 								}
 								else
 								{
-									e = new PutException(localPath, String.Format(ResourceMessage.GetMessage(typeof(UploadThread), 4), refusalExtension), e);
+									e = new PutException(localPath, String.Format(ResourceMessage.GetMessage(typeof(Upload), 4), refusalExtension), e);
 								}
 								break;
 							case (HttpStatusCode)423:	// Locked
-								e = new PutException(localPath, ResourceMessage.GetMessage(typeof(UploadThread), 1), e);
+								e = new PutException(localPath, ResourceMessage.GetMessage(typeof(Upload), 1), e);
 								break;
 							case HttpStatusCode.ProxyAuthenticationRequired:    // 407
 								// Recognised by UploadPart, which retries with buffering.
 								e = new ProxyAuthenticationRequiredException();
 								break;
 							case HttpStatusCode.Conflict:	// 409
-								e = new PutException(localPath, ResourceMessage.GetMessage(typeof(UploadThread), 3), e);
+								e = new PutException(localPath, ResourceMessage.GetMessage(typeof(Upload), 3), e);
 								break;
 							case HttpStatusCode.UnsupportedMediaType:	// 415
 								string virusdescription = webe.Response.Headers.Get("X-NG-MESSAGE");

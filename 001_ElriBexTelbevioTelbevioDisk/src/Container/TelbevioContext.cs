@@ -209,7 +209,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Container
 			context.SetTime(created, modified);
 			context.LockDiscovery = resource.LockDiscovery;
 			context.MD5 = resource.MD5;
-			context.IsDirectory = resource.ContentType == Common.WebDAVResource.DAVContentType.Collection;
+			context.IsDirectory = resource.ContentType == Common.WebDAVResource.DAVContentType.COLLECTION;
 			// Writes straight to the shared object so loading server state does not mark the
 			// attribute as updated.
 			context.sharedObject.Attributes = resource.Attributes;

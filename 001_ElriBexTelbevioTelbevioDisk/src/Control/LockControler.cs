@@ -146,7 +146,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 							info.LockDiscovery = null;
 							continue;
 						} catch (WebDAVMethodException ex) {
-							if (ex.StatusCode == System.Net.HttpStatusCode.Locked) {
+							if (ex.StatusCode == (System.Net.HttpStatusCode)423) {
 								TelbevioDiskForm.ShowToolTip(String.Format(ResourceMessage.GetMessage(typeof(LockControler), 4), Path.GetFileName(info.Path)), ResourceMessage.GetMessage(typeof(LockControler), 5), ToolTipIcon.Error, logger);
 								// A 423 Locked status means another client holds the lock; the
 								// flag stops Unlock from releasing a server lock this client never

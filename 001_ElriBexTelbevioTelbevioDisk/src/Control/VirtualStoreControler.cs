@@ -144,7 +144,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control
 				{
 					// Only server entries are kept; every other top-level name is treated as
 					// virtual.
-					if (folders[key] == FileType.Server)
+					if (folders[key] == FileType.Real)
 					{
 						topFolders[key] = true;
 					}
