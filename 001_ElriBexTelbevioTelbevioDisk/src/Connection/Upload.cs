@@ -510,10 +510,10 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 					// fpos.
 					int index = cacheCtl.WriteToContentCache(serverPath, fpos, buff, readByte);
 					map.Set(fpos, index, readByte);
-					// The hash is finished on the block that ends the part; with divided uploads
+					// The hash is finished on the block that ends the file; with divided uploads
 					// it covers data from the whole run because fpos and csp persist between
 					// parts.
-					if (size > 0)
+					if (size > 0 || (endBytes >= 0 && endBytes < fileSize - 1))
 					{
 						csp.TransformBlock(buff, 0, readByte, buff, 0);
 						

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using ElriBex.Telbevio.Connection;
+using ElriBex.Telbevio.Connection.Log;
+using ElriBex.Telbevio.TelbevioDisk;
+using ElriBex.Telbevio.TelbevioDisk.Common;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TelbevioDisk.Tests
+{
+    /// <summary>
+    /// The server stand-in over a temporary folder, on a free port of 127.0.0.1.
+    /// </summary>
+    public sealed class Server : IDisposable
+    {
+        public readonly string Root = Helpers.TempDir();
+        public readonly string Url;
+        private Process process;
+
+        public Server(params string[] options)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = "http://127.0.0.1:" + port + "/";
+            process = Helpers.Start("TelbevioServer.exe", "--root \"" + Root + "\" --port " + port + " " + string.Join(" ", options), null);
+            Assert.StartsWith("serving", process.StandardOutput.ReadLine());
+            process.StandardOutput.ReadToEndAsync();
+        }
+
+        public string File(string relativePath)
+        {
+            return Path.Combine(Root, relativePath);
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+
+    public static class Helpers
+    {
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tdtest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static Process Start(string exe, string arguments, Dictionary<string, string> environment)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardInput = true;
+            start.RedirectStandardOutput = true;
+            start.StandardOutputEncoding = Encoding.UTF8;
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (environment != null)
+            {
+                foreach (KeyValuePair<string, string> e in environment)
+                {
+                    start.EnvironmentVariables[e.Key] = e.Value;
+                }
+            }
+            return Process.Start(start);
+        }
+
+        public static WebDAVConnection Connect(Server server, string user, string password)
+        {
+            WebDAVConnection con = new WebDAVConnection(new CustomCertificatePolicy(), new LogManager(), "tests");
+            if (user != null)
+            {
+                AuthInfomation auth = new AuthInfomation();
+                auth.UsrAcc = user;
+                auth.Password = password;
+                con.AddCredential(auth);
+            }
+            return con;
+        }
+
+        /// <summary>
+        /// A setting file for the server, with its own temporary folder and a log at level 3.
+        /// </summary>
+        public static DAVSetting Setting(Server server, string folder, params string[] lines)
+        {
+            string dir = TempDir();
+            string file = Path.Combine(dir, "disk1.ini");
+            List<string> all = new List<string>();
+            all.Add("FullPath = " + server.Url + folder);
+            all.Add("ServerRoot = " + server.Url);
+            all.Add("DisplayName = test-" + Guid.NewGuid().ToString("N"));
+            all.Add("DriveLetter = Z");
+            all.Add("LogOutput = True");
+            all.Add("LogLevel = 3");
+            all.Add("LogPath = " + Path.Combine(dir, "log.txt"));
+            all.Add("TemporaryPath = " + Path.Combine(dir, "tmp"));
+            all.AddRange(lines);
+            System.IO.File.WriteAllLines(file, all.ToArray());
+            return new DAVSetting(file);
+        }
+
+        public static string Log(DAVSetting setting)
+        {
+            using (FileStream stream = new FileStream(setting.LogManager.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// Mounts the setting as the program does (TelbevioDisk, Init, DriveMounter) and feeds the
+        /// Dokan stand-in the script; an Action in the script runs between two commands. Returns
+        /// what the stand-in printed.
+        /// </summary>
+        public static string Run(DAVSetting setting, params object[] script)
+        {
+            ElriBex.Telbevio.TelbevioDisk.Constants.LoadResource();
+            ElriBex.Telbevio.TelbevioDisk.Common.Constants.LoadResource();
+            ElriBex.Telbevio.TelbevioDisk.TelbevioDisk disk = new ElriBex.Telbevio.TelbevioDisk.TelbevioDisk(setting, "Z");
+            Assert.NotNull(disk.Init(new System.Windows.Forms.Form()));
+            TextReader savedIn = Console.In;
+            TextWriter savedOut = Console.Out;
+            StringWriter output = new StringWriter();
+            try
+            {
+                Console.SetIn(new ScriptReader(script));
+                Console.SetOut(output);
+                new DriveMounter(setting, "test", 'Z', false, "", disk).MountDrive();
+            }
+            finally
+            {
+                Console.SetIn(savedIn);
+                Console.SetOut(savedOut);
+            }
+            return output.ToString().Replace("\r", "");
+        }
+
+        private class ScriptReader : TextReader
+        {
+            private Queue<object> script;
+
+            public ScriptReader(object[] script)
+            {
+                this.script = new Queue<object>(script);
+            }
+
+            public override string ReadLine()
+            {
+                while (script.Count > 0 && script.Peek() is Action)
+                {
+                    ((Action)script.Dequeue())();
+                }
+                return script.Count > 0 ? (string)script.Dequeue() : null;
+            }
+        }
+    }
+}
