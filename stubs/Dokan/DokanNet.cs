@@ -100,13 +100,9 @@ namespace Dokan
             args.RemoveAt(0);
             bool replace = args.Remove("-f");
             TextWriter output = Console.Out;
-            string path = args.Count > 0 ? args[command == "attrib" ? args.Count - 1 : 0] : "";
+            string path = args.Count > 0 ? args[command == "attrib" ? args.Count - 1 : command == "open" || command == "put" ? 1 : 0] : "";
             DokanOperations ops = null;
             string name = null;
-            if (command == "put")
-            {
-                path = args[1];
-            }
             if (command != "close")
             {
                 ops = Drive(path, out name);
@@ -148,7 +144,7 @@ namespace Dokan
                     break;
                 case "cat":
                 case "get":
-                    if (Open(ops, name, FileAccessEx.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, info, output))
+                    if (Open(ops, name, FileAccessEx.GenericRead, FileShare.ReadWrite, FileMode.Open, FileOptions.None, info, output))
                     {
                         MemoryStream content = new MemoryStream();
                         byte[] buffer = new byte[65536];
@@ -273,8 +269,6 @@ namespace Dokan
                     }
                 case "open":
                     {
-                        path = args[1];
-                        ops = Drive(path, out name);
                         string mode = args[2];
                         FileAccessEx access = mode == "r" ? FileAccessEx.GenericRead : mode == "w" ? FileAccessEx.GenericWrite : mode == "rw" ? FileAccessEx.GenericReadWrite : 0;
                         FileShare share = FileShare.None;

@@ -34,7 +34,33 @@ namespace TelbevioDisk.Tests
             Url = "http://127.0.0.1:" + port + "/";
             process = Helpers.Start("TelbevioServer.exe", "--root \"" + Root + "\" --port " + port + " " + string.Join(" ", options), null);
             Assert.StartsWith("serving", process.StandardOutput.ReadLine());
-            process.StandardOutput.ReadToEndAsync();
+            Thread reader = new Thread(delegate()
+            {
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null)
+                {
+                    lock (requests)
+                    {
+                        requests.Add(line);
+                    }
+                }
+            });
+            reader.IsBackground = true;
+            reader.Start();
+        }
+
+        private List<string> requests = new List<string>();
+
+        /// <summary>
+        /// How many requests the server has answered whose log line ("METHOD /path STATUS") starts so.
+        /// </summary>
+        public int Requests(string start)
+        {
+            Thread.Sleep(300);
+            lock (requests)
+            {
+                return requests.FindAll(r => r.StartsWith(start)).Count;
+            }
         }
 
         public string File(string relativePath)
@@ -143,7 +169,8 @@ namespace TelbevioDisk.Tests
                 Console.SetIn(savedIn);
                 Console.SetOut(savedOut);
             }
-            return output.ToString().Replace("\r", "");
+            // Download prints the type and length of each response on the console too.
+            return System.Text.RegularExpressions.Regex.Replace(output.ToString().Replace("\r", ""), "Content (type|length): .*\n", "");
         }
 
         private class ScriptReader : TextReader

@@ -20,7 +20,7 @@ namespace TelbevioDisk.Tests
         [Fact]
         public void ListsFolderAndKeepsProperties()
         {
-            using (Server server = new Server("--primary", "alice", "--public-host", "http://pub.example", "--readonly", "ro", "--user", "alice:pw"))
+            using (Server server = new Server("--quota", "1000", "--primary", "alice", "--public-host", "http://pub.example", "--readonly", "ro", "--user", "alice:pw"))
             {
                 Directory.CreateDirectory(server.File("alice"));
                 Directory.CreateDirectory(server.File("ro"));
