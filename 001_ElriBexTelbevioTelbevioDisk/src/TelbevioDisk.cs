@@ -707,7 +707,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                         else
                         {
                             FileInfo fileInfo = new FileInfo(virtualStoreCtl.GetVirtualPath(filename));
-                            context = new TelbevioContext(fileInfo.Length, processName, access, share, mode, options);
+                            context = new TelbevioContext(isFile ? fileInfo.Length : 0, processName, access, share, mode, options);
                             context.SetTime(fileInfo.CreationTime, fileInfo.LastWriteTime);
                             context.Attributes = fileInfo.Attributes;
                         }

@@ -77,6 +77,11 @@ namespace TelbevioDisk.Tests
 
     public static class Helpers
     {
+        /// <summary>
+        /// The drive that Run mounted last.
+        /// </summary>
+        public static ElriBex.Telbevio.TelbevioDisk.TelbevioDisk Disk;
+
         public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "tdtest-" + Guid.NewGuid().ToString("N"));
@@ -155,6 +160,7 @@ namespace TelbevioDisk.Tests
             ElriBex.Telbevio.TelbevioDisk.Common.Constants.LoadResource();
             ElriBex.Telbevio.TelbevioDisk.TelbevioDisk disk = new ElriBex.Telbevio.TelbevioDisk.TelbevioDisk(setting, "Z");
             Assert.NotNull(disk.Init(new System.Windows.Forms.Form()));
+            Disk = disk;
             TextReader savedIn = Console.In;
             TextWriter savedOut = Console.Out;
             StringWriter output = new StringWriter();
@@ -169,8 +175,16 @@ namespace TelbevioDisk.Tests
                 Console.SetIn(savedIn);
                 Console.SetOut(savedOut);
             }
-            // Download prints the type and length of each response on the console too.
-            return System.Text.RegularExpressions.Regex.Replace(output.ToString().Replace("\r", ""), "Content (type|length): .*\n", "");
+            return Clean(output.ToString());
+        }
+
+        /// <summary>
+        /// The stand-in's output without carriage returns and without the type and length of each
+        /// response, which Download prints on the console too.
+        /// </summary>
+        public static string Clean(string output)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(output.Replace("\r", ""), "Content (type|length): .*\n", "");
         }
 
         private class ScriptReader : TextReader

@@ -13,12 +13,12 @@ namespace TelbevioDisk.Tests
         /// Runs the program as the README starts it, with a home folder of its own, and feeds the
         /// Dokan stand-in the commands. Returns what it printed.
         /// </summary>
-        public static string RunProgram(string arguments, string home, params string[] commands)
+        public static string RunProgram(string exe, string arguments, string home, params string[] commands)
         {
             Dictionary<string, string> environment = new Dictionary<string, string>();
             environment["HOME"] = home;
             environment["LANG"] = "C";
-            Process process = Helpers.Start("TelbevioDisk.exe", arguments, environment);
+            Process process = Helpers.Start(exe, arguments, environment);
             foreach (string command in commands)
             {
                 process.StandardInput.WriteLine(command);
@@ -26,7 +26,7 @@ namespace TelbevioDisk.Tests
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(60000));
-            return output.Replace("\r", "");
+            return Helpers.Clean(output);
         }
 
         [Fact]
@@ -40,7 +40,7 @@ namespace TelbevioDisk.Tests
                 File.WriteAllText(local, "put through the drive");
                 string setting = Helpers.Setting(server, "").SettingFile;
 
-                string output = RunProgram("\"" + setting + "\"", Helpers.TempDir(),
+                string output = RunProgram("TelbevioDisk.exe", "\"" + setting + "\"", Helpers.TempDir(),
                     "put " + local + " Z:\\docs\\b.txt", "ls Z:\\docs", "cat Z:\\docs\\b.txt", "exit");
 
                 Assert.Contains("mounted Z:", output);
@@ -67,7 +67,7 @@ namespace TelbevioDisk.Tests
                 File.WriteAllText(Path.Combine(dir, "big.txt"), new string('b', 200));
                 DAVSetting setting = Helpers.Setting(server, "");
 
-                RunProgram("\"" + setting.SettingFile + "\"", home, "put " + dir + "/bad.exe Z:\\docs\\bad.exe",
+                RunProgram("TelbevioDisk.exe", "\"" + setting.SettingFile + "\"", home, "put " + dir + "/bad.exe Z:\\docs\\bad.exe",
                     "put " + dir + "/v.txt Z:\\docs\\v.txt", "put " + dir + "/big.txt Z:\\docs\\big.txt", "exit");
 
                 string log = Helpers.Log(setting);
