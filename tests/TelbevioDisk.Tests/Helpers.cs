@@ -27,10 +27,7 @@ namespace TelbevioDisk.Tests
 
         public Server(params string[] options)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Helpers.FreePort();
             Url = "http://127.0.0.1:" + port + "/";
             process = Helpers.Start("TelbevioServer.exe", "--root \"" + Root + "\" --port " + port + " " + string.Join(" ", options), null);
             Assert.StartsWith("serving", process.StandardOutput.ReadLine());
@@ -81,6 +78,15 @@ namespace TelbevioDisk.Tests
         /// The drive that Run mounted last.
         /// </summary>
         public static ElriBex.Telbevio.TelbevioDisk.TelbevioDisk Disk;
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public static string TempDir()
         {
