@@ -31,11 +31,6 @@ namespace TelbevioDisk.Tests
             server.Dispose();
         }
 
-        private DAVSetting Setting(string folder, params string[] lines)
-        {
-            return Helpers.Setting(server, folder, new string[] { "IsAuthentication = True", "UsrAcc = alice", "Password = " + StringEncryption.EncryptString("pw", "Telbevio Client") }.Concat(lines).ToArray());
-        }
-
         private static Process Daemon(string file, string arguments)
         {
             ProcessStartInfo start = new ProcessStartInfo(file, arguments);
@@ -51,7 +46,7 @@ namespace TelbevioDisk.Tests
         {
             Assert.Equal(ResourceText(2), Assert.Throws<FileNotFoundException>(() => new DAVSetting("/nonexistent/disk9.ini")).Message);
 
-            DAVSetting setting = Setting("alice/", "ProxyAuth = True", "ProxyUsrAcc = p", "PacAddress = http://127.0.0.1:1/proxy.pac", "UploadDivideSize = 65536", "wrongusage = True");
+            DAVSetting setting = Helpers.SignedIn(server, "alice/", "ProxyAuth = True", "ProxyUsrAcc = p", "PacAddress = http://127.0.0.1:1/proxy.pac", "UploadDivideSize = 65536", "wrongusage = True");
             DAVSetting clone = (DAVSetting)setting.Clone();
             Assert.Equal(setting.FullPath, clone.FullPath);
             Assert.Equal(setting.ServerRoot, clone.ServerRoot);
@@ -88,10 +83,10 @@ namespace TelbevioDisk.Tests
         [Fact]
         public void FindsTheServerRootAndTheStartFillsIt()
         {
-            Assert.Equal(server.Url, Setting("alice/sub").GetServerRoot());
+            Assert.Equal(server.Url, Helpers.SignedIn(server, "alice/sub").GetServerRoot());
 
             string home = Helpers.TempDir();
-            string output = ProgramTests.RunProgram("TelbevioDisk.exe", "\"" + Setting("alice/", "ServerRoot = ").SettingFile + "\"", home, "cat Z:\\a.txt", "exit");
+            string output = ProgramTests.RunProgram("TelbevioDisk.exe", "\"" + Helpers.SignedIn(server, "alice/", "ServerRoot = ").SettingFile + "\"", home, "cat Z:\\a.txt", "exit");
             Assert.Contains("mounted Z:", output);
             Assert.Contains("a\n", output);
         }
@@ -177,7 +172,7 @@ namespace TelbevioDisk.Tests
                 con.CertificatePolicy.UntrustRoot = true;
                 Assert.True(con.IsDAVServer(url));
 
-                DAVSetting setting = Setting("", "FullPath = " + url, "ServerRoot = " + url, "untrustroot = True", "CERFile = " + dir + "/cert.pem");
+                DAVSetting setting = Helpers.SignedIn(server, "", "FullPath = " + url, "ServerRoot = " + url, "untrustroot = True", "CERFile = " + dir + "/cert.pem");
                 Assert.Equal("CN=127.0.0.1", setting.Policy.ClientCertificate.Subject);
                 Assert.Contains("a.txt\t1\t", Helpers.Run(setting, "ls Z:\\alice", "exit"));
             }
@@ -190,9 +185,9 @@ namespace TelbevioDisk.Tests
         [Fact]
         public void SendsTheHttpVersionOfTheSettingAndBoundsOptions()
         {
-            Helpers.Run(Setting("", "HTTPVersion = 1"), "ls Z:\\alice", "exit");
+            Helpers.Run(Helpers.SignedIn(server, "", "HTTPVersion = 1"), "ls Z:\\alice", "exit");
             Assert.True(server.Requests("PROPFIND /alice 207 HTTP/1.0") > 0);
-            Helpers.Run(Setting("", "HTTPVersion = 0"), "ls Z:\\alice\\sub", "exit");
+            Helpers.Run(Helpers.SignedIn(server, "", "HTTPVersion = 0"), "ls Z:\\alice\\sub", "exit");
             Assert.True(server.Requests("PROPFIND /alice/sub 207 HTTP/1.1") > 0);
 
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);

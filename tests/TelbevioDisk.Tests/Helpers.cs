@@ -147,6 +147,16 @@ namespace TelbevioDisk.Tests
             return new DAVSetting(file);
         }
 
+        /// <summary>
+        /// A setting that signs in as alice with the password pw.
+        /// </summary>
+        public static DAVSetting SignedIn(Server server, string folder, params string[] lines)
+        {
+            List<string> all = new List<string>(new string[] { "IsAuthentication = True", "UsrAcc = alice", "Password = " + ElriBex.Common.Encryption.StringEncryption.EncryptString("pw", "Telbevio Client") });
+            all.AddRange(lines);
+            return Setting(server, folder, all.ToArray());
+        }
+
         public static string Log(DAVSetting setting)
         {
             using (FileStream stream = new FileStream(setting.LogManager.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

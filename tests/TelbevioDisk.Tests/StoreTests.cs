@@ -44,17 +44,12 @@ namespace TelbevioDisk.Tests
             return Process.Start(file, "300");
         }
 
-        private DAVSetting Setting(string folder, params string[] lines)
-        {
-            return Helpers.Setting(server, folder, new string[] { "IsAuthentication = True", "UsrAcc = alice", "Password = " + ElriBex.Common.Encryption.StringEncryption.EncryptString("pw", "Telbevio Client") }.Concat(lines).ToArray());
-        }
-
         [Fact]
         public void KeepsTopLevelNamesTheServerLacksInTheLocalStoreOfARootMount()
         {
             string local = Path.Combine(Helpers.TempDir(), "l.txt");
             File.WriteAllText(local, "local only");
-            string output = Helpers.Run(Setting(""),
+            string output = Helpers.Run(Helpers.SignedIn(server, ""),
                 "mkdir Z:\\mine", "put " + local + " Z:\\mine\\l.txt", "ls Z:\\", "cat Z:\\mine\\l.txt",
                 "mv Z:\\mine\\l.txt Z:\\mine\\m.txt", "rm Z:\\mine\\l.txt", "rmdir Z:\\mine", "ls Z:\\", "exit");
 
@@ -65,7 +60,7 @@ namespace TelbevioDisk.Tests
             Assert.DoesNotContain("mine", roots[1]);
             Assert.Equal(0, server.Requests("MKCOL") + server.Requests("PUT") + server.Requests("MOVE") + server.Requests("DELETE"));
 
-            output = Helpers.Run(Setting("alice/"), "mkdir Z:\\mine", "exit");
+            output = Helpers.Run(Helpers.SignedIn(server, "alice/"), "mkdir Z:\\mine", "exit");
             Assert.True(Directory.Exists(server.File("alice/mine")));
         }
 
@@ -83,7 +78,7 @@ namespace TelbevioDisk.Tests
             File.WriteAllText(server.File("alice/b.bin"), "b");
             Process reader = Named("reader");
             Process blocked = Named("blocked");
-            DAVSetting setting = Setting("");
+            DAVSetting setting = Helpers.SignedIn(server, "");
             try
             {
                 string output = ProgramTests.RunProgram(Path.Combine(dir, "TelbevioDisk.exe"), "\"" + setting.SettingFile + "\"", Helpers.TempDir(),
@@ -108,7 +103,7 @@ namespace TelbevioDisk.Tests
             File.WriteAllText(server.File("alice/c.txt"), "c");
             string local = Path.Combine(Helpers.TempDir(), "a.txt");
             File.WriteAllText(local, "second a");
-            string output = Helpers.Run(Setting("", "UseTrashBox = True", "TrashBoxExpire = 30"),
+            string output = Helpers.Run(Helpers.SignedIn(server, "", "UseTrashBox = True", "TrashBoxExpire = 30"),
                 e + "rm Z:\\alice\\a.txt", "put " + local + " Z:\\alice\\a.txt", e + "rm Z:\\alice\\a.txt", e + "rmdir Z:\\alice\\sub",
                 e + "rm Z:\\alice\\ごみ箱\\a(1).txt", "mv Z:\\alice\\ごみ箱 Z:\\alice\\trash", e + "rmdir Z:\\alice\\ごみ箱",
                 e + "rm Z:\\alice\\ごみ箱\\desktop.ini", "ls Z:\\alice\\ごみ箱", "exit");
@@ -122,7 +117,7 @@ namespace TelbevioDisk.Tests
             Assert.Equal("1", con.GetItemProperty(server.Url + "alice/ごみ箱", "telbeviodisk-readonly", "http://www.vendor.example/telbevio/"));
             Assert.Equal(DateTime.Now.AddDays(30).Date, DateTime.Parse(con.GetItemProperty(server.Url + "alice/ごみ箱/a.txt", "expire", WebDAVConnection.TELBEVIO_NAMESPACE)).Date);
 
-            Helpers.Run(Setting("", "UseTrashBox = True", "TrashBoxExpire = -1"), e + "rm Z:\\alice\\c.txt", "exit");
+            Helpers.Run(Helpers.SignedIn(server, "", "UseTrashBox = True", "TrashBoxExpire = -1"), e + "rm Z:\\alice\\c.txt", "exit");
             Assert.True(File.Exists(server.File("alice/ごみ箱/c.txt")));
             Hashtable trash = con.GetFileList(server.Url + "alice/ごみ箱", server.Url);
             Assert.False(File.Exists(server.File("alice/ごみ箱/c.txt")));
@@ -137,7 +132,7 @@ namespace TelbevioDisk.Tests
             string debug = Path.Combine(desktop, "TelbevioDisk[Z]Debug.txt");
             File.Delete(debug);
             string driveInf = ElriBex.Telbevio.TelbevioDisk.Common.Constants.ApplicationDataDir + "drive_Z.inf";
-            DAVSetting setting = Setting("", "LogLevel = 2");
+            DAVSetting setting = Helpers.SignedIn(server, "", "LogLevel = 2");
             string cache = Path.Combine(Path.GetDirectoryName(setting.SettingFile), "tmp", "BMST Client AP", "Cache");
             bool during = false;
             Helpers.Run(setting, "cat Z:\\alice\\a.txt", "open 1 Z:\\alice\\a.txt rw r",
