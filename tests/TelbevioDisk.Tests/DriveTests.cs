@@ -46,23 +46,24 @@ namespace TelbevioDisk.Tests
         public void ListsFromTheServerThenFromTheCacheUntilItsLifetimeEnds()
         {
             int before = 0;
+            Action mark = delegate() { Console.WriteLine("--"); };
             string output = Helpers.Run(Helpers.Setting(server, ""),
-                "ls Z:\\", "ls Z:\\docs",
+                "ls Z:\\", mark, "ls Z:\\docs",
                 (Action)delegate()
                 {
                     before = server.Requests("PROPFIND /docs ");
                     File.WriteAllText(server.File("docs/new.txt"), "new");
                 },
-                "ls Z:\\docs",
+                mark, "ls Z:\\docs",
                 (Action)delegate() { Assert.Equal(before, server.Requests("PROPFIND /docs ")); },
-                Wait(61), "ls Z:\\docs", "exit");
+                mark, Wait(61), "ls Z:\\docs", "exit");
 
-            string[] listings = output.Split(new string[] { "a.txt\t11\t" }, StringSplitOptions.None);
+            string[] listings = output.Split(new string[] { "--\n" }, StringSplitOptions.None);
             Assert.Equal(4, listings.Length);
             Assert.Contains("docs\t0\t", listings[0]);
             Assert.Contains("\tDirectory\n", listings[0]);
             Assert.Contains("sub\t0\t", listings[1]);
-            Assert.StartsWith(File.GetLastWriteTime(server.File("docs/a.txt")).ToString("yyyy-MM-dd HH:mm:ss") + "\tNormal", listings[1]);
+            Assert.Contains("a.txt\t11\t" + File.GetLastWriteTime(server.File("docs/a.txt")).ToString("yyyy-MM-dd HH:mm:ss") + "\tNormal", listings[1]);
             Assert.DoesNotContain("new.txt", listings[2]);
             Assert.Contains("new.txt\t3\t", listings[3]);
         }
