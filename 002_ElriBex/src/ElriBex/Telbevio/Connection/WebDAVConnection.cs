@@ -96,8 +96,7 @@ namespace ElriBex.Telbevio.Connection {
 		/// スキームとホストを残し、パスの各部分をパーセントエンコードします。
 		/// </summary>
 		public static string URLEncode(string url) {
-			int start = url.IndexOf("://");
-			int pos = url.IndexOf('/', start < 0 ? 0 : start + 3);
+			int pos = PathStart(url);
 			if (pos < 0) {
 				return url;
 			}
@@ -106,6 +105,14 @@ namespace ElriBex.Telbevio.Connection {
 				segments[i] = Uri.EscapeDataString(segments[i]);
 			}
 			return url.Substring(0, pos) + string.Join("/", segments);
+		}
+
+		/// <summary>
+		/// スキームとホストの後ろ、パスが始まる位置。無ければ-1。
+		/// </summary>
+		private static int PathStart(string url) {
+			int start = url.IndexOf("://");
+			return url.IndexOf('/', start < 0 ? 0 : start + 3);
 		}
 
 		public static string URLDecode(string url) {
@@ -169,8 +176,7 @@ namespace ElriBex.Telbevio.Connection {
 					doc.Load(stream);
 				}
 			}
-			int start = path.IndexOf("://");
-			int pos = path.IndexOf('/', start < 0 ? 0 : start + 3);
+			int pos = PathStart(path);
 			string origin = pos < 0 ? path : path.Substring(0, pos);
 			Hashtable list = new Hashtable();
 			foreach (XmlNode res in doc.SelectNodes("//*[local-name()='response']")) {
@@ -189,7 +195,7 @@ namespace ElriBex.Telbevio.Connection {
 					continue;
 				}
 				if (href.Contains("://")) {
-					href = href.Substring(href.IndexOf('/', href.IndexOf("://") + 3));
+					href = href.Substring(PathStart(href));
 				}
 				list[RemoveLastSlash(origin + URLDecode(href))] = props;
 			}
@@ -348,11 +354,11 @@ namespace ElriBex.Telbevio.Connection {
 			request.ServerCertificateValidationCallback = policy.CheckValidationResult;
 			request.Headers.Add("Translate", "f");
 			if (!String.IsNullOrEmpty(credential.UserName)) {
-				request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(credential.UserName + ":" + credential.Password)));
+				request.Headers.Add("Authorization", Basic(credential));
 			}
 			NetworkCredential proxyCredential = proxy.Credentials as NetworkCredential;
 			if (proxy.Address != null && proxyCredential != null && !String.IsNullOrEmpty(proxyCredential.UserName)) {
-				request.Headers.Add("Proxy-Authorization", "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(proxyCredential.UserName + ":" + proxyCredential.Password)));
+				request.Headers.Add("Proxy-Authorization", Basic(proxyCredential));
 			}
 			if (policy.ClientCertificate != null) {
 				request.ClientCertificates.Add(policy.ClientCertificate);
@@ -360,6 +366,10 @@ namespace ElriBex.Telbevio.Connection {
 			request.CookieContainer = new CookieContainer();
 			request.CookieContainer.Add(lastCookie);
 			return request;
+		}
+
+		private static string Basic(NetworkCredential credential) {
+			return "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(credential.UserName + ":" + credential.Password));
 		}
 
 		/// <summary>
