@@ -46,7 +46,8 @@ namespace TelbevioDisk.Tests
         {
             Assert.Equal(ResourceText(2), Assert.Throws<FileNotFoundException>(() => new DAVSetting("/nonexistent/disk9.ini")).Message);
 
-            DAVSetting setting = Helpers.SignedIn(server, "alice/", "ProxyAuth = True", "ProxyUsrAcc = p", "PacAddress = http://127.0.0.1:1/proxy.pac", "UploadDivideSize = 65536", "wrongusage = True");
+            DAVSetting setting = Helpers.SignedIn(server, "alice/", "ProxyAuth = True", "ProxyUsrAcc = p", "PacAddress = http://127.0.0.1:1/proxy.pac", "UploadDivideSize = 65536", "wrongusage = True",
+                "HTTPVersion = 1", "StartUp = True", "EncryptKey = " + StringEncryption.EncryptString("k3y", "Telbevio Client EncryptKey"));
             DAVSetting clone = (DAVSetting)setting.Clone();
             Assert.Equal(setting.FullPath, clone.FullPath);
             Assert.Equal(setting.ServerRoot, clone.ServerRoot);
@@ -54,6 +55,13 @@ namespace TelbevioDisk.Tests
             Assert.Equal(setting.PacAddress, clone.PacAddress);
             Assert.Equal(65536, clone.UploadDivideSize);
             Assert.True(clone.Policy.WrongUsage);
+            Assert.Equal("pw", clone.AuthInfo.Password);
+            Assert.Equal("k3y", clone.EncryptKey);
+            Assert.Equal(HTTPVersion.VER10, clone.HttpVersion);
+            Assert.Equal(setting.LogManager.LogPath, clone.LogManager.LogPath);
+            Assert.True(clone.Startup);
+            Assert.Equal("Z", clone.Driveletter);
+            Assert.Equal(setting.ReplacedTemporaryPath, clone.ReplacedTemporaryPath);
             Assert.Null(clone.SettingFile);
 
             string dir = ElriBex.Telbevio.TelbevioDisk.Common.Constants.ApplicationDataDir;

@@ -38,6 +38,16 @@ namespace TelbevioDisk.Tests
             string text = File.ReadAllText(file);
             Assert.DoesNotContain("pa=ss word", text);
             Assert.DoesNotContain("secret key", text);
+            string stored = text.Split('\n').First(l => l.StartsWith("Password = ")).Substring(11).Trim();
+            string withCodeKey = null;
+            try
+            {
+                withCodeKey = StringEncryption.DecryptString(stored, "Telbevio Client");
+            }
+            catch (CryptographicException)
+            {
+            }
+            Assert.NotEqual("pa=ss word", withCodeKey);
 
             DAVSetting loaded = new DAVSetting(file);
             Assert.Equal("http://127.0.0.1:1/dav/", loaded.FullPath);

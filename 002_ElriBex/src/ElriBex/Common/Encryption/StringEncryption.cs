@@ -5,7 +5,7 @@ using System.Text;
 namespace ElriBex.Common.Encryption
 {
     /// <summary>
-    /// 設定ファイルのパスワードなどをAESで暗号化し、Base64文字列にするクラス
+    /// 設定ファイルのパスワードなどを暗号化し、Base64文字列にするクラス
     /// </summary>
     public class StringEncryption
     {
@@ -50,6 +50,31 @@ namespace ElriBex.Common.Encryption
             {
                 byte[] cipher = Convert.FromBase64String(text);
                 return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(cipher, 0, cipher.Length));
+            }
+        }
+
+        /// <summary>
+        /// ユーザーごとの鍵(DPAPI)で暗号化し、Base64文字列にします。entropyは用途を分ける文字列です。
+        /// </summary>
+        public static string ProtectString(string text, string entropy)
+        {
+            byte[] plain = Encoding.UTF8.GetBytes(text);
+            return Convert.ToBase64String(ProtectedData.Protect(plain, Encoding.UTF8.GetBytes(entropy), DataProtectionScope.CurrentUser));
+        }
+
+        /// <summary>
+        /// ProtectStringの逆。DPAPIで復号できないときは、以前の形式(entropyを鍵にしたAES)として復号します。
+        /// </summary>
+        public static string UnprotectString(string text, string entropy)
+        {
+            byte[] cipher = Convert.FromBase64String(text);
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(cipher, Encoding.UTF8.GetBytes(entropy), DataProtectionScope.CurrentUser));
+            }
+            catch (CryptographicException)
+            {
+                return DecryptString(text, entropy);
             }
         }
     }

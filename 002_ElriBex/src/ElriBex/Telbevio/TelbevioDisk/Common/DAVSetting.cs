@@ -111,7 +111,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
             set {
                 fullPath = value;
                 // Telbevioはパス名の末尾に / がないとみなしてTOPのurlをMovedTemporarilyで返す。
-                if ((fullPath.Length > 0) && !fullPath.EndsWith("/")) {
+                if (!string.IsNullOrEmpty(fullPath) && !fullPath.EndsWith("/")) {
                     fullPath += "/";
                 }
             }
@@ -272,7 +272,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                         } else if (data[0] == "password") {
                             // 認証情報
                             try {
-                                this.AuthInfo.Password = StringEncryption.DecryptString(data[1], "Telbevio Client");
+                                this.AuthInfo.Password = StringEncryption.UnprotectString(data[1], "Telbevio Client");
                             } catch (Exception) { }
                         } else if (data[0] == "authtype") {
                             this.AuthInfo.AuthType = (AuthType)(int.Parse(data[1]));
@@ -301,15 +301,15 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                             this.ProxyAuth.UsrAcc = data[1];
                         } else if (data[0] == "proxypassword") {
                             try {
-                                this.ProxyAuth.Password = StringEncryption.DecryptString(data[1], "Telbevio Client Proxy");
+                                this.ProxyAuth.Password = StringEncryption.UnprotectString(data[1], "Telbevio Client Proxy");
                             } catch (Exception) { }
                         } else if (data[0] == "encryptkey") {
                             try {
-                                this.EncryptKey = StringEncryption.DecryptString(data[1], "Telbevio Client EncryptKey");
+                                this.EncryptKey = StringEncryption.UnprotectString(data[1], "Telbevio Client EncryptKey");
                             } catch (Exception) { }
                         } else if (data[0] == "uploaddividesize") {
                             try {
-                                this.uploadDivideSize = Convert.ToInt32(data[1]);
+                                this.uploadDivideSize = Convert.ToInt64(data[1]);
                             } catch (Exception) { }
                         } else if (data[0] == "openwithoffice") {
                             this.openWithOffice = (data[1].ToLower() == "true") ? true : false;
@@ -392,7 +392,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                 sw.WriteLine("AuthType = " + (int)(this.authInfo.AuthType));
                 if (this.IsAuthentication) {
                     sw.WriteLine("UsrAcc = " + this.authInfo.UsrAcc);
-                    sw.WriteLine("Password = " + StringEncryption.EncryptString(this.authInfo.Password, "Telbevio Client"));
+                    sw.WriteLine("Password = " + StringEncryption.ProtectString(this.authInfo.Password, "Telbevio Client"));
                 } else {
                     sw.WriteLine("UsrAcc = ");
                     sw.WriteLine("Password = ");
@@ -418,7 +418,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                 sw.WriteLine("ProxyAuth = " + this.UseProxyAuth);
                 if (this.UseProxyAuth) {
                     sw.WriteLine("ProxyUsrAcc = " + this.ProxyAuth.UsrAcc);
-                    sw.WriteLine("ProxyPassword = " + StringEncryption.EncryptString(this.ProxyAuth.Password, "Telbevio Client Proxy"));
+                    sw.WriteLine("ProxyPassword = " + StringEncryption.ProtectString(this.ProxyAuth.Password, "Telbevio Client Proxy"));
                 } else {
                     sw.WriteLine("ProxyUsrAcc = ");
                     sw.WriteLine("ProxyPassword = ");
@@ -431,7 +431,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                 sw.WriteLine("");
                 sw.WriteLine("#セキュリティ");
                 if ((EncryptKey != null) && (EncryptKey.Length > 0)) {
-                    sw.WriteLine("EncryptKey = " + StringEncryption.EncryptString(EncryptKey, "Telbevio Client EncryptKey"));
+                    sw.WriteLine("EncryptKey = " + StringEncryption.ProtectString(EncryptKey, "Telbevio Client EncryptKey"));
                 }
 
                 sw.WriteLine("");
@@ -683,6 +683,26 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
             dav.UseProxyAuth = this.UseProxyAuth;
             dav.UseAutoProxy = this.UseAutoProxy;
             dav.PacAddress = this.PacAddress;
+            dav.AuthInfo.UsrAcc = this.AuthInfo.UsrAcc;
+            dav.AuthInfo.RequestUri = this.AuthInfo.RequestUri;
+            dav.AuthInfo.AuthType = this.AuthInfo.AuthType;
+            dav.AuthInfo.Password = this.AuthInfo.Password;
+            dav.EncryptKey = this.EncryptKey;
+            dav.HttpVersion = this.HttpVersion;
+            dav.LogManager.FileOption = this.LogManager.FileOption;
+            dav.LogManager.LogPath = this.LogManager.LogPath;
+            dav.LogManager.Level = this.LogManager.Level;
+            dav.Startup = this.Startup;
+            dav.StartupWait = this.StartupWait;
+            dav.Driveletter = this.Driveletter;
+            dav.NetworkDrive = this.NetworkDrive;
+            dav.TemporaryPath = this.TemporaryPath;
+            dav.OpenWithOffice = this.OpenWithOffice;
+            dav.UseTrashBox = this.UseTrashBox;
+            dav.TrashBoxExpire = this.TrashBoxExpire;
+            dav.showUserID = this.showUserID;
+            dav.userToLower = this.userToLower;
+            dav.optionsTimeout = this.optionsTimeout;
             return dav;
         }
 
