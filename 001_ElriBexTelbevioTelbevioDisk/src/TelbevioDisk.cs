@@ -320,13 +320,15 @@ namespace ElriBex.Telbevio.TelbevioDisk
                 catch (ProxyAuthenticationRequiredException)
                 {
                     waitForm.Hide();
-                    DAVAuth auth = new DAVAuth(new AuthInfomation(), useProxyAnonymous, true, setting.ShowUserID);
+                    AuthInfomation newProxyAuth = new AuthInfomation();
+                    DAVAuth auth = new DAVAuth(newProxyAuth, useProxyAnonymous, true, setting.ShowUserID);
                     if (DialogResult.Cancel == auth.ShowDialog())
                     {
                         return null;
                     }
                     else
                     {
+                        con.AddProxyCredential(newProxyAuth);
                         useProxyAnonymous = true;
                         continue;
                     }
@@ -564,9 +566,10 @@ namespace ElriBex.Telbevio.TelbevioDisk
 
         public void OutputDebugInformation()
         {
+            StreamWriter sw = null;
             try
             {
-                StreamWriter sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\TelbevioDisk[" + driveLetter + "]Debug.txt", true);
+                sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\TelbevioDisk[" + driveLetter + "]Debug.txt", true);
                 sw.WriteLine("-----------" + DateTime.Now.ToString() + "-----------");
 
                 cacheCtl.Debug(sw);
@@ -591,6 +594,13 @@ namespace ElriBex.Telbevio.TelbevioDisk
             catch (Exception e)
             {
                 MessageBox.Show(e.Message + "\r\n" + e.StackTrace);
+            }
+            finally
+            {
+                if (sw != null)
+                {
+                    sw.Close();
+                }
             }
         }
 
@@ -2103,14 +2113,14 @@ namespace ElriBex.Telbevio.TelbevioDisk
                     if (!context.WriteMode)
                     {
                         logger.Error("WriteFile: Not Opened as Write Mode. @" + info.InfoId + "/" + filename + " " + context.Access);
-                        return 5;
+                        return -5;
                     }
                     lock (context.StreamLock)
                     {
                         if (context.FileStream == null)
                         {
                             logger.Error("WriteFile: FileStream is Null. @" + info.InfoId + "/" + filename);
-                            return 5;
+                            return -5;
                         }
                         string davFilename = FileNameToDAVFullPath(filename);
 
@@ -2240,6 +2250,8 @@ namespace ElriBex.Telbevio.TelbevioDisk
                     {
                         cacheCtl.MetaData[path] = cache;
                     }
+                    // Only a successful listing resets the consecutive-failure counter.
+                    connectionErrorCount = 0;
                     break;
                 }
                 catch (UnauthorizedException)
@@ -2338,8 +2350,6 @@ namespace ElriBex.Telbevio.TelbevioDisk
                     writeFileCtl.EndRecordUpdatedWriteFileInfo(writefileinfos);
                 }
             }
-            // This is reached after every break from the loop, including failures.
-            connectionErrorCount = 0;
             return true;
         }
 
@@ -2396,6 +2406,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                                         }
                                     }
                                 }
+                                connectionErrorCount = 0;
                                 break;
                             }
                             catch (UnauthorizedException)
@@ -2507,7 +2518,6 @@ namespace ElriBex.Telbevio.TelbevioDisk
                                 break;
                             }
                         }
-                        connectionErrorCount = 0;
                         continue;
                     }
                     else
@@ -3088,26 +3098,26 @@ namespace ElriBex.Telbevio.TelbevioDisk
                                 else
                                 {
                                     logger.Error(w, w);
-                                    return 1;
+                                    return -1;
                                 }
                             }
                             else
                             {
                                 logger.Error(w, w);
-                                return 1;
+                                return -1;
                             }
                         }
                         else
                         {
                             logger.Error(e, e);
-                            return 1;
+                            return -1;
                         }
                     }
                     catch (Exception e)
                     {
                         logger.Error("OpenDirectory Error@" + info.InfoId + ": " + filename);
                         logger.Error(e, e);
-                        return 1;
+                        return -1;
                     }
                 }
                 // Only collections open as directories; a file path fails with -1.
@@ -3449,7 +3459,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
 
                             cacheCtl.MetaData.AddChild(GetParentPath(davNewname), davNewname);
 
-                            if (oldcache != null)
+                            if (oldcache != null && oldcache.Resource != null)
                             {
                                 oldcache.Resource.RelativePath = FileNameToDAVRelativePath(newname);
                                 cacheCtl.MetaData[davNewname] = oldcache;
@@ -4424,7 +4434,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                 if (!context.WriteMode)
                 {
                     logger.Error(caller + ": Not Opened as Write Mode. " + filename + " " + context.Access);
-                    return 5;
+                    return -5;
                 }
 
                 lock (context.StreamLock)

@@ -123,11 +123,31 @@ namespace TelbevioDisk.Tests
             {
                 Directory.CreateDirectory(server.File("alice"));
                 File.WriteAllText(server.File("alice/a.txt"), "a");
+                File.WriteAllText(server.File("alice/c.txt"), "sent without a length");
+                File.WriteAllText(server.File("alice/short.txt"), new string('x', 100));
+                TcpListener cut = new TcpListener(IPAddress.Loopback, 0);
+                cut.Start();
+                Thread cutter = new Thread(delegate()
+                {
+                    while (true)
+                    {
+                        using (TcpClient client = cut.AcceptTcpClient())
+                        {
+                            client.GetStream().Read(new byte[65536], 0, 65536);
+                            byte[] answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 100\r\n\r\n0123456789");
+                            client.GetStream().Write(answer, 0, answer.Length);
+                        }
+                    }
+                });
+                cutter.IsBackground = true;
+                cutter.Start();
                 string dir = Helpers.TempDir();
                 int port = Helpers.FreePort();
                 string origin = "127.0.0.1:" + new Uri(server.Url).Port;
                 File.WriteAllText(Path.Combine(dir, "nginx.conf"), "pid nginx.pid; error_log error.log; events { }\n"
                     + "http { access_log access.log; client_body_temp_path .; proxy_temp_path .; server { listen 127.0.0.1:" + port + "; client_max_body_size 0;\n"
+                    + "location = /alice/c.txt { proxy_pass http://" + origin + "; ssi on; ssi_types *; }\n"
+                    + "location = /alice/short.txt { proxy_pass http://" + origin + "; if ($request_method = GET) { proxy_pass http://127.0.0.1:" + ((IPEndPoint)cut.LocalEndpoint).Port + "; } }\n"
                     + "location / { if ($http_proxy_authorization != \"Basic cHVzZXI6cHBhc3M=\") { add_header Proxy-Authenticate \"Basic realm=proxy\" always; return 407; }\n"
                     + "proxy_pass http://" + origin + "; proxy_set_header Host " + origin + "; proxy_set_header Proxy-Authorization \"\"; proxy_request_buffering off; } } }\n");
                 File.WriteAllText(server.File("proxy.pac"), "function FindProxyForURL(url, host) { return \"PROXY 127.0.0.1:" + port + "; DIRECT\"; }");
@@ -140,8 +160,10 @@ namespace TelbevioDisk.Tests
                     string[] remote = { "FullPath = http://telbevio.test/", "ServerRoot = http://telbevio.test/", "Proxy = True", "ProxyAuth = True", "ProxyUsrAcc = puser",
                         "ProxyPassword = " + StringEncryption.EncryptString("ppass", "Telbevio Client Proxy") };
                     string output = Helpers.Run(Helpers.Setting(server, "", remote.Concat(new string[] { "ProxyAddress = http://127.0.0.1:" + port + "/" }).ToArray()),
-                        "put " + local + " Z:\\alice\\b.txt", "cat Z:\\alice\\a.txt", "open 1 Z:\\alice\\a.txt w -", (Action)delegate() { Thread.Sleep(5000); }, "close 1", "exit");
+                        "put " + local + " Z:\\alice\\b.txt", "cat Z:\\alice\\a.txt", "open 1 Z:\\alice\\a.txt w -", (Action)delegate() { Thread.Sleep(5000); }, "close 1",
+                        "cat Z:\\alice\\c.txt", "exit");
                     Assert.Contains("a\n", output);
+                    Assert.Contains("sent without a length\n", output);
                     Assert.DoesNotContain("error", output);
                     Assert.Equal("b", File.ReadAllText(server.File("alice/b.txt")));
                     string log = File.ReadAllText(Path.Combine(dir, "access.log"));
@@ -149,6 +171,15 @@ namespace TelbevioDisk.Tests
                     {
                         Assert.Contains("\"" + request, log);
                     }
+
+                    System.Threading.Tasks.Task<string> shortRead = System.Threading.Tasks.Task.Run(() => Helpers.Run(Helpers.Setting(server, "", remote.Concat(new string[] { "ProxyAddress = http://127.0.0.1:" + port + "/" }).ToArray()),
+                        "cat Z:\\alice\\short.txt", "exit"));
+                    Assert.True(shortRead.Wait(60000));
+                    Assert.Contains("0123456789\n", shortRead.Result);
+
+                    DAVSetting asks = Helpers.Setting(server, "", remote.Take(3).Concat(new string[] { "ProxyAddress = http://127.0.0.1:" + port + "/" }).ToArray());
+                    Helpers.AnswerSignIn("puser", "ppass", 2);
+                    Assert.Contains("a\n", Helpers.Run(asks, "cat Z:\\alice\\a.txt", "exit"));
 
                     DAVSetting auto = Helpers.Setting(server, "", remote.Concat(new string[] { "AutoProxy = True", "PacAddress = " + server.Url + "proxy.pac" }).ToArray());
                     Assert.Equal("http://127.0.0.1:" + port, auto.GetProxyAddress());

@@ -7,6 +7,7 @@ using ElriBex.Common.Encryption;
 using ElriBex.Telbevio.Connection;
 using ElriBex.Telbevio.Connection.Container;
 using ElriBex.Telbevio.TelbevioDisk.Common;
+using ElriBex.Telbevio.TelbevioDisk.Control;
 using Xunit;
 
 namespace TelbevioDisk.Tests
@@ -101,6 +102,12 @@ namespace TelbevioDisk.Tests
             Assert.Equal("second", File.ReadAllText(server.File("docs/b.txt")));
             Assert.Equal(data, File.ReadAllBytes(server.File("docs/data.bin")));
             Assert.Equal(4, server.Requests("PUT /docs/data.bin "));
+
+            string copy = Path.Combine(local, "odd.out");
+            output = Helpers.Run(Helpers.Setting(server, "", "UploadDivideSize = 100000"), "put " + file + " Z:\\docs\\odd.bin", "get Z:\\docs\\odd.bin " + copy, "exit");
+            Assert.DoesNotContain("error", output);
+            Assert.Equal(data, File.ReadAllBytes(server.File("docs/odd.bin")));
+            Assert.Equal(data, File.ReadAllBytes(copy));
         }
 
         [Fact]
@@ -166,6 +173,23 @@ namespace TelbevioDisk.Tests
         }
 
         [Fact]
+        public void TakesNoServerLockForAFileClosedWhileItsLockWaited()
+        {
+            OperateControler operate = new OperateControler("Operate", "tests");
+            LockControler locks = new LockControler(Helpers.Connect(server, null, null), operate, "Z", "tests");
+            string path = server.Url + "docs/a.txt";
+            locks.Lock(null, path, LockScope.Exclusive, LockFileAccess.Write, LockFileShare.None, 1, 1);
+            // A close holds the path while the lock thread takes the entry and waits for the path.
+            operate.Enter(path, 2);
+            Thread.Sleep(4000);
+            Assert.True(locks.Unlock(null, path, 2));
+            operate.Exit(path, true, 2, 0);
+            Thread.Sleep(1000);
+            locks.Dispose();
+            Assert.Equal(0, server.Requests("LOCK /docs/a.txt"));
+        }
+
+        [Fact]
         public void ShowsTheQuotaOrTheLocalDisk()
         {
             string output = Helpers.Run(Helpers.Setting(server, ""), "df Z:", "exit");
@@ -183,14 +207,26 @@ namespace TelbevioDisk.Tests
         public void StoresTheCipherTextWithAnEncryptKey()
         {
             byte[] data = Encoding.UTF8.GetBytes("secret contents of the file");
-            Helpers.Run(Helpers.Setting(server, "", "EncryptKey = " + StringEncryption.EncryptString("k3y", "Telbevio Client EncryptKey")),
-                "put " + Local("s.txt", data) + " Z:\\docs\\s.txt", "exit");
+            string key = "EncryptKey = " + StringEncryption.EncryptString("k3y", "Telbevio Client EncryptKey");
+            string output = Helpers.Run(Helpers.Setting(server, "", key), "put " + Local("s.txt", data) + " Z:\\docs\\s.txt", "cat Z:\\docs\\s.txt", "exit");
+            Assert.Contains("\nsecret contents of the file\n", output);
 
             byte[] stored = File.ReadAllBytes(server.File("docs/s.txt"));
             Assert.Equal(32, stored.Length);
             MemoryStream plain = new MemoryStream();
             new AESDecryptStream(new MemoryStream(stored), stored.Length, "k3y").CopyTo(plain);
             Assert.Equal(data, plain.ToArray());
+
+            byte[] big = new byte[9 * 1024 * 1024 + 100];
+            new Random(7).NextBytes(big);
+            using (FileStream cipher = File.Create(server.File("docs/big.bin")))
+            {
+                new AESEncryptStream(new MemoryStream(big), big.Length, "k3y").CopyTo(cipher);
+            }
+            string copy = Path.Combine(local, "big.out");
+            output = Helpers.Run(Helpers.Setting(server, "", key), "cat Z:\\docs\\s.txt", "get Z:\\docs\\big.bin " + copy, "exit");
+            Assert.Contains("\nsecret contents of the file\n", output);
+            Assert.Equal(big, File.ReadAllBytes(copy));
         }
     }
 }

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using ElriBex.Telbevio.Connection;
 using ElriBex.Telbevio.Connection.Log;
 using ElriBex.Telbevio.TelbevioDisk;
@@ -155,6 +157,39 @@ namespace TelbevioDisk.Tests
             List<string> all = new List<string>(new string[] { "IsAuthentication = True", "UsrAcc = alice", "Password = " + ElriBex.Common.Encryption.StringEncryption.EncryptString("pw", "Telbevio Client") });
             all.AddRange(lines);
             return Setting(server, folder, all.ToArray());
+        }
+
+        /// <summary>
+        /// Answers the sign-in dialogs that open within a minute: OK with the user ID and password
+        /// for the first dialogs up to times, Cancel for any after them.
+        /// </summary>
+        public static void AnswerSignIn(string user, string password, int times)
+        {
+            Thread answer = new Thread(delegate()
+            {
+                List<Form> answered = new List<Form>();
+                for (int i = 0; i < 600; i++)
+                {
+                    Thread.Sleep(100);
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                    {
+                        if (form is ElriBex.Telbevio.TelbevioDisk.Common.Forms.DAVAuth && form.IsHandleCreated && !answered.Contains(form))
+                        {
+                            answered.Add(form);
+                            bool ok = answered.Count <= times;
+                            form.BeginInvoke((MethodInvoker)delegate()
+                            {
+                                TextBox[] boxes = form.Controls.OfType<TextBox>().ToArray();
+                                boxes[0].Text = user;
+                                boxes[1].Text = password;
+                                ((Button)(ok ? form.AcceptButton : form.CancelButton)).PerformClick();
+                            });
+                        }
+                    }
+                }
+            });
+            answer.IsBackground = true;
+            answer.Start();
         }
 
         public static string Log(DAVSetting setting)

@@ -173,6 +173,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 				HttpWebResponse res = null;
 				Stream responseStream=null;
 				long contentLength=0;
+				Progress progress=null;
 				try{
 				
 					long	fposTo = -1;
@@ -190,7 +191,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 					c.HttpVersion = con.HttpVersion;
 					res = c.Execute();
 					if(res!=null){ 
-						responseStream=res.GetResponseStream();
+						responseStream=c.ResponseStream;
 						contentLength=res.ContentLength;
 					}
 
@@ -234,7 +235,6 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 					ProgressCounter counter=new ProgressCounter();
 					counter.SetTotalFiles(contentLength);
 
-					Progress progress=null;
 					long readBytes=0;
 
 					long start=DateTime.Now.Ticks;
@@ -242,13 +242,13 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 					do{
 						cacheReadBytes=0;
 						rsize=0;
-						// Fills one 64 KiB buffer before it is written out. contentLength stays
-						// positive only while the server length is known, so a response without a
-						// length (-1) writes nothing. A Read that returns 0 before the expected
-						// length would loop here without end.
-						while(contentLength>0)
+						// Fills one 64 KiB buffer before it is written out. A response without a
+						// length (-1) is read until the stream ends, and a stream that ends before
+						// the expected length stops the download.
+						while(contentLength!=0)
 						{
 							rsize=responseStream.Read(b,cacheReadBytes,BUFFER_CLUSTER_SIZE-cacheReadBytes);
+							if(rsize<=0) break;
 							contentLength-=rsize;
 							cacheReadBytes+=rsize;
 
@@ -310,11 +310,17 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 				}catch(Exception e)
 				{
 					// Errors are reported as a tooltip and the map is still returned, possibly
-					// partly filled or null.
+					// partly filled or null. An open progress dialog is closed in finally.
+					if(this.ReadEnd!=null) this.ReadEnd();
 					TelbevioDiskForm.ShowToolTip(string.Format(ResourceMessage.GetMessage(typeof( CacheControler ),1),Path.GetFileName(serverPath)),
 						ResourceMessage.GetMessage(typeof( CacheControler ),2),ToolTipIcon.Error,logger);
 					logger.Error(e,e);
 				}finally{
+					if(progress!=null)
+					{
+						progress.Close();
+						progress.Dispose();
+					}
 					try{
 						contentCache.Flush();
 						if ( responseStream != null ) 
@@ -420,7 +426,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 						// The cluster was evicted or never fetched, so the download restarts at
 						// this cluster index.
 						map=RegisterToContentCache(path,index,fileSize,identifier);
-						fpos=map.Get(index);
+						fpos=map!=null?map.Get(index):-1;
 				    }
 					if(fpos<0)
 					{

@@ -44,6 +44,12 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
         private CookieCollection cookie;
 
 		/// <summary>
+		/// 応答の本文（暗号化鍵があれば復号したもの）
+		/// </summary>
+		private Stream responseStream;
+		public Stream ResponseStream { get { return this.responseStream; } }
+
+		/// <summary>
 		/// 上書きモードを指定
 		/// </summary>
 		/// <default value="0">
@@ -99,7 +105,6 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
         {
             HttpWebRequest  myHTTPWebRequest;			
             HttpWebResponse res = null;
-			Stream responseStream = null;
 
             try
             {
@@ -171,16 +176,18 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
                 this.log.WriteLog((HttpWebResponse)res);
 				responseStream=res.GetResponseStream();
 				// The decrypting stream is built only when a key exists and the length is known
-				// and positive; the caller still receives the raw response.
+				// and positive; the caller reads it through ResponseStream. A range that ends
+				// before the end of the file carries no padding to remove.
 				if(encryptKey!=null && res.ContentLength>0)
 				{
-				    new AESDecryptStream(responseStream,res.ContentLength,encryptKey);
+				    responseStream=new AESDecryptStream(responseStream,endBytes<0?res.ContentLength:long.MaxValue,encryptKey);
 				}
                 return (HttpWebResponse)res;
             }
             catch(System.Net.WebException eC)
             {
                 logger.Info(eC+" "+DAVFilePath,eC);
+                if(eC.Response!=null) eC.Response.Close();
                 return null;
             }
 			catch(System.IO.IOException eIO)

@@ -267,6 +267,8 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 				useBuffer = maybeDigestAuthProxys.ContainsKey(proxy.Address);
 			}
 
+			// Only the first part has nothing sent before it, so only its retry may start over.
+			bool firstPart = fpos == 0;
 			UploadPartSub(startBytes, endBytes, useBuffer);
 
 			if (errors != null && errors.Count > 0 && ((UploadExceptionContainer)errors[0]).Exception is ProxyAuthenticationRequiredException)
@@ -276,13 +278,17 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 					maybeDigestAuthProxys[proxy.Address] = true;
 				}
 				// The retry starts over, resetting counters, errors, the MD5 state and the cache
-				// map.
-				Init();
-				UploadPartSub(startBytes, endBytes, true);
+				// map. A later part keeps its error, since the parts before it would be lost; the
+				// caller's next attempt sends every part with the body buffered.
+				if (firstPart)
+				{
+					Init();
+					UploadPartSub(startBytes, endBytes, true);
+				}
 			}
 		}
 
-		private static Hashtable maybeDigestAuthProxys = new Hashtable();
+		private static Hashtable maybeDigestAuthProxys = Hashtable.Synchronized(new Hashtable());
 		public void UploadPartSub(long startBytes, long endBytes, bool useBuffer)
 		{
 			FileStream localFileStream = null;
@@ -452,10 +458,9 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 				// ボディストリームにファイルを登録
 				byte[] buff = new byte[65536];
 				int readByte = 0;
-				// With no end given the rest of the file is sent; endBytes 0 also falls back to
-				// this.
+				// With no end given the rest of the file is sent.
 				long size = fileSize - startBytes;
-				if (endBytes > 0)
+				if (endBytes >= 0)
 				{
 					size = endBytes - startBytes + 1;
 				}
@@ -483,11 +488,11 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 					{
 						if (encryptStream != null)
 						{
-							next = encryptStream.Read(buff, tail, 65536 - tail);
+							next = encryptStream.Read(buff, tail, (int)Math.Min(65536 - tail, size));
 						}
 						else
 						{
-							next = localFileStream.Read(buff, tail, 65536 - tail);
+							next = localFileStream.Read(buff, tail, (int)Math.Min(65536 - tail, size));
 						}
 						
 						size = size - next;
@@ -507,9 +512,13 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 					requestStream.Write(buff, 0, readByte);
 
 					// Each block sent is also written to the content cache under fragment number
-					// fpos.
-					int index = cacheCtl.WriteToContentCache(serverPath, fpos, buff, readByte);
-					map.Set(fpos, index, readByte);
+					// fpos when it fills that cluster of the file (or ends the file) and is not
+					// cipher text; reads fetch any other cluster from the server.
+					if (encryptStream == null && sentbyte == (long)fpos * 65536 && (readByte == 65536 || sentbyte + readByte == fileSize))
+					{
+						int index = cacheCtl.WriteToContentCache(serverPath, fpos, buff, readByte);
+						map.Set(fpos, index, readByte);
+					}
 					// The hash is finished on the block that ends the file; with divided uploads
 					// it covers data from the whole run because fpos and csp persist between
 					// parts.

@@ -100,6 +100,13 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 					for (int retry = 0; retry < 3; retry++) {
 						try {
 							operate.Enter(path, 0);
+							// A file closed while this waited for the path was unlocked with no server
+							// lock to release, so none is taken for it.
+							lock (syncRoot) {
+								if (info.Count == 0) {
+									break;
+								}
+							}
 							logger.Info("File Lock Server:" + info.Path + " " + info.Count + "@" + info.GetHashCode());
 							LockDiscovery lockDiscovery = null;
 							// After the first server lock, the existing lock discovery is passed

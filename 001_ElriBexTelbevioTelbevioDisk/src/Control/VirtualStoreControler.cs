@@ -110,7 +110,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control
 			// folder.
 			string[] parts = filename.Split(new char[] { '\\' });
 			// The root path "\" yields only empty parts here and never counts as virtual.
-			if (parts.Length < 2)
+			if (parts.Length < 2 || parts[1].Length == 0)
 			{
 				return false;
 			}
