@@ -159,7 +159,8 @@ namespace TelbevioDisk.Tests
                 {
                     string[] remote = { "FullPath = http://telbevio.test/", "ServerRoot = http://telbevio.test/", "Proxy = True", "ProxyAuth = True", "ProxyUsrAcc = puser",
                         "ProxyPassword = " + StringEncryption.EncryptString("ppass", "Telbevio Client Proxy") };
-                    string output = Helpers.Run(Helpers.Setting(server, "", remote.Concat(new string[] { "ProxyAddress = http://127.0.0.1:" + port + "/" }).ToArray()),
+                    string proxyAddress = "ProxyAddress = http://127.0.0.1:" + port + "/";
+                    string output = Helpers.Run(Helpers.Setting(server, "", remote.Concat(new string[] { proxyAddress }).ToArray()),
                         "put " + local + " Z:\\alice\\b.txt", "cat Z:\\alice\\a.txt", "open 1 Z:\\alice\\a.txt w -", (Action)delegate() { Thread.Sleep(5000); }, "close 1",
                         "cat Z:\\alice\\c.txt", "exit");
                     Assert.Contains("a\n", output);
@@ -172,12 +173,12 @@ namespace TelbevioDisk.Tests
                         Assert.Contains("\"" + request, log);
                     }
 
-                    System.Threading.Tasks.Task<string> shortRead = System.Threading.Tasks.Task.Run(() => Helpers.Run(Helpers.Setting(server, "", remote.Concat(new string[] { "ProxyAddress = http://127.0.0.1:" + port + "/" }).ToArray()),
+                    System.Threading.Tasks.Task<string> shortRead = System.Threading.Tasks.Task.Run(() => Helpers.Run(Helpers.Setting(server, "", remote.Concat(new string[] { proxyAddress }).ToArray()),
                         "cat Z:\\alice\\short.txt", "exit"));
                     Assert.True(shortRead.Wait(60000));
                     Assert.Contains("0123456789\n", shortRead.Result);
 
-                    DAVSetting asks = Helpers.Setting(server, "", remote.Take(3).Concat(new string[] { "ProxyAddress = http://127.0.0.1:" + port + "/" }).ToArray());
+                    DAVSetting asks = Helpers.Setting(server, "", remote.Take(3).Concat(new string[] { proxyAddress }).ToArray());
                     Helpers.AnswerSignIn("puser", "ppass", 2);
                     Assert.Contains("a\n", Helpers.Run(asks, "cat Z:\\alice\\a.txt", "exit"));
 
