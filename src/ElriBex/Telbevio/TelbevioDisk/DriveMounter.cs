@@ -10,15 +10,15 @@ namespace ElriBex.Telbevio.TelbevioDisk
         string uncPath = "";
         char driveLetter;
         bool networkDrive;
-        TelbevioDisk pd;
+        TelbevioDisk disk;
 
-        public DriveMounter(DAVSetting setting, string volumeLabel, char driveLetter, bool networkDrive, string uncPath, TelbevioDisk pd)
+        public DriveMounter(DAVSetting setting, string volumeLabel, char driveLetter, bool networkDrive, string uncPath, TelbevioDisk disk)
         {
             this.setting = setting;
             this.volumeLabel = volumeLabel;
             this.driveLetter = driveLetter;
             this.networkDrive = networkDrive;
-            this.pd = pd;
+            this.disk = disk;
             this.uncPath = uncPath;
         }
 
@@ -35,14 +35,14 @@ namespace ElriBex.Telbevio.TelbevioDisk
             dokanOptions.UseKeepAlive = true;
             dokanOptions.VolumeLabel = volumeLabel;
             dokanOptions.NetworkDrive = networkDrive;
-            // Dokan serves file system callbacks on four threads, so the handlers in pd may run
+            // Dokan serves file system callbacks on four threads, so the handlers in disk may run
             // concurrently.
             dokanOptions.ThreadCount = 4;
             dokanOptions.RemovableDrive = false;
             dokanOptions.UNCPath = uncPath; 
             // The display name from the settings is passed along with the options and the handler
             // object.
-            DokanNet.DokanMain(dokanOptions, pd, setting.DisplayName);
+            DokanNet.DokanMain(dokanOptions, disk, setting.DisplayName);
         }
     }
 }

@@ -223,9 +223,9 @@ namespace ElriBex.Telbevio.TelbevioDisk
             setting.Policy.ServerURL = setting.FullPath;
             if (setting.UseProxy)
             {
-                string ia = setting.GetProxyAddress();
-                if (ia == null) return null;
-                prox = new System.Net.WebProxy(ia);
+                string proxyAddress = setting.GetProxyAddress();
+                if (proxyAddress == null) return null;
+                prox = new System.Net.WebProxy(proxyAddress);
                 con = new WebDAVConnection(setting.Policy, setting.LogManager, prox, logger.Logger.Repository.Name);
             }
             else
@@ -809,8 +809,8 @@ namespace ElriBex.Telbevio.TelbevioDisk
 
                     if (((FileAccess)context.Access & FileAccess.ReadWrite) != 0)
                     {
-                        bool b1 = false;
-                        if (lockCtl.IsLocked(context.LockDiscovery, davFilename, context.Access, context.Share, info.InfoId, out b1))
+                        bool ignore = false;
+                        if (lockCtl.IsLocked(context.LockDiscovery, davFilename, context.Access, context.Share, info.InfoId, out ignore))
                         {
                             logger.Info("CreateFile WriteFileInfo@" + info.InfoId + "/P" + info.ProcessId + "/Name:" + filename + "/First:" + webDAVWriteFileInfo.FirstProcess + "/LockCount:" + lockCtl.GetLockCount(davFilename) + " ERROR_SHARING_VIOLATION");
                             return -32;
@@ -1505,10 +1505,10 @@ namespace ElriBex.Telbevio.TelbevioDisk
                                 uploadThread.Start();
                                 ProgressCounter pc = new ProgressCounter();
                                 long fileSize = new FileInfo(context.LocalPath).Length;
-                                pc.SetTotalFiles(fileSize);
+                                pc.SetTotalBytes(fileSize);
                                 Progress pp = null;
                                 TelbevioDiskForm.ChangeNotifyStatus(NotifyStatus.Write);
-                                int loopi = 0;
+                                int loopCount = 0;
                                 int zeroCount = 0;
                                 long preSent = 0;
                                 long last = DateTime.Now.Ticks;
@@ -1529,7 +1529,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                                     preSent = upload.SentByte;
 
                                     pc.Update(upload.SentByte);
-                                    loopi++;
+                                    loopCount++;
                                     // Each loop is about 50 ms, so 20 * 60 = 1200 loops with no
                                     // change in SentByte is roughly a minute of no progress. The
                                     // upload is then aborted and recorded as a timeout error.
@@ -1553,7 +1553,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                                     // The progress window only opens after 24 loops (about 1.2 s),
                                     // and only if less than 20% has been sent by then. Short
                                     // uploads never show it.
-                                    if (pp == null && loopi == 24 * 1 && !pc.Is20PercentProgressed())
+                                    if (pp == null && loopCount == 24 * 1 && !pc.Is20PercentProgressed())
                                     {
                                         pp = new Progress(false);
                                         pp.SetUploadThread(upload);
@@ -1994,7 +1994,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                             int readed = 0;
                             // The seek is clamped to the file length. A read past the end leaves
                             // `left` at zero or below and returns 0 bytes.
-                            context.FileStream.Seek(Math.Min(offset, (long)context.FileStream.Length), SeekOrigin.Begin);
+                            context.FileStream.Seek(Math.Min(offset, context.FileStream.Length), SeekOrigin.Begin);
                             long left = context.FileStream.Length - offset;
                             while (left > 0)
                             {
@@ -3869,19 +3869,19 @@ namespace ElriBex.Telbevio.TelbevioDisk
 
                                 ProgressCounter pc = new ProgressCounter();
 
-                                pc.SetTotalFiles(data.Length);
+                                pc.SetTotalBytes(data.Length);
 
                                 Progress pp = null;
 
                                 TelbevioDiskForm.ChangeNotifyStatus(NotifyStatus.Write);
-                                int i1 = 0;
+                                int loopCount = 0;
                                 while (desktopIniUpload.Thread.IsAlive)
                                 {
                                     Thread.Sleep(50);
                                     System.Windows.Forms.Application.DoEvents();
                                     pc.Update(desktopIniUpload.SentByte);
-                                    i1++;
-                                    if (pp == null && i1 == 24 * 1 && !pc.Is20PercentProgressed())
+                                    loopCount++;
+                                    if (pp == null && loopCount == 24 * 1 && !pc.Is20PercentProgressed())
                                     {
                                         pp = new Progress(false);
                                         pp.SetUploadThread(desktopIniUpload);

@@ -71,7 +71,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 			}
 		}
 
-		public CacheControler(string settingName,WebDAVConnection con,DAVSetting setting,TelbevioDisk pd)
+		public CacheControler(string settingName,WebDAVConnection con,DAVSetting setting,TelbevioDisk disk)
 		{
 			try
 			{
@@ -233,7 +233,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 					if(this.ReadStart!=null) this.ReadStart();
 
 					ProgressCounter counter=new ProgressCounter();
-					counter.SetTotalFiles(contentLength);
+					counter.SetTotalBytes(contentLength);
 
 					long readBytes=0;
 
@@ -266,7 +266,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 									{
 										if(counter.Is20PercentProgressed()==false){
 											progress=new Progress(true);
-											progress.SetProgressBar(counter.TotalFiles);
+											progress.SetProgressBar(counter.TotalBytes);
 											progress.Show();
 										}else{
 											isSilent=true;

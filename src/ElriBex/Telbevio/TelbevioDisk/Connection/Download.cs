@@ -164,16 +164,16 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 
                 myHTTPWebRequest.UserAgent           = WebDAVConnection.UserAgent;
 
-				myHTTPWebRequest.Proxy               = (IWebProxy)this.proxy;
+				myHTTPWebRequest.Proxy               = this.proxy;
 				// 20000 ms applies to obtaining the response, not to reading the body stream
 				// afterwards.
 				myHTTPWebRequest.Timeout             = 20000;
 
-				this.log.WriteLog((System.Net.HttpWebRequest)myHTTPWebRequest);
+				this.log.WriteLog(myHTTPWebRequest);
 				res                                  = (HttpWebResponse)myHTTPWebRequest.GetResponse();
 				Console.WriteLine("Content type: " + res.ContentType);
 				Console.WriteLine("Content length: " + res.ContentLength);
-                this.log.WriteLog((HttpWebResponse)res);
+                this.log.WriteLog(res);
 				responseStream=res.GetResponseStream();
 				// The decrypting stream is built only when a key exists and the length is known
 				// and positive; the caller reads it through ResponseStream. A range that ends
@@ -182,7 +182,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 				{
 				    responseStream=new AESDecryptStream(responseStream,endBytes<0?res.ContentLength:long.MaxValue,encryptKey);
 				}
-                return (HttpWebResponse)res;
+                return res;
             }
             catch(System.Net.WebException eC)
             {

@@ -568,9 +568,9 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 					if (webe.Response != null)
 					{
 						// Statuses not listed keep the original WebException.
-						HttpStatusCode hsc = ((HttpWebResponse)webe.Response).StatusCode;
+						HttpStatusCode statusCode = ((HttpWebResponse)webe.Response).StatusCode;
 
-						switch (hsc)
+						switch (statusCode)
 						{
 							case HttpStatusCode.Forbidden:	// 403
 								string refusalExtension = webe.Response.Headers.Get("X-NG-REFUSAL-EXTENSION");

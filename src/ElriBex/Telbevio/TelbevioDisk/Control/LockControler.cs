@@ -192,13 +192,13 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 		/// lock's access mode. Otherwise the server's lock discovery decides. When there is no lock
 		/// either way, the result is false.
 		/// </summary>
-		public bool IsLocked(ExtendLockDiscovery severLockDiscovery, string path, FileAccessEx access, FileShare share, ulong infoId, out bool maybeCacheUpdated) {
+		public bool IsLocked(ExtendLockDiscovery serverLockDiscovery, string path, FileAccessEx access, FileShare share, ulong infoId, out bool maybeCacheUpdated) {
 			bool result = false;
 			LockInfo info = null;
 			maybeCacheUpdated = false;
 
 			for(int count = 0; count<RETRY_COUNT; count++) {
-				bool needSever = false;
+				bool needServer = false;
 				lock (syncRoot) {
 					// Entries with a count of zero are treated as not locked locally.
 					if (lockMap.TryGetValue(path, out info) && info.IsLocked) {
@@ -234,23 +234,23 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 									break;
 							}
 						}
-						// A local lock that rejects this open leaves needSever set, so the server
+						// A local lock that rejects this open leaves needServer set, so the server
 						// check is skipped and the code below the loop returns true.
 						maybeCacheUpdated = true;
-						needSever = true;
+						needServer = true;
 					}
 
-					if (!needSever) {
-						if (severLockDiscovery != null && !severLockDiscovery.IsEmpty) {
+					if (!needServer) {
+						if (serverLockDiscovery != null && !serverLockDiscovery.IsEmpty) {
 							// An exclusive server lock rejects every open, whatever the access.
-							if (((LockDiscovery)severLockDiscovery).LockScope == "exclusive") {
+							if (serverLockDiscovery.LockScope == "exclusive") {
 								result = true;
 								logger.Info("Is Locked Server (exclusive)@" + infoId + "/" + result.ToString() + " Access:" + access + " Share:" + share + " Path:" + path);
 								return result;
 							}
 
-							if ((severLockDiscovery.LockFileShare & LockFileShare.Read) != 0) {
-								switch (severLockDiscovery.LockFileAccess) {
+							if ((serverLockDiscovery.LockFileShare & LockFileShare.Read) != 0) {
+								switch (serverLockDiscovery.LockFileAccess) {
 									case LockFileAccess.Read:
 										if (access == FileAccessEx.GenericRead && (share & FileShare.Read) != 0) {
 											logger.Info("Is Locked Server (shared, read)@" + infoId + "/" + result.ToString() + " Access:" + access + " Share:" + share + " Path:" + path);
@@ -282,7 +282,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 								}
 							}
 							result = true;
-							logger.Info("Is Locked Server (shared, " + severLockDiscovery.LockFileAccess + ")@" + infoId + "/" + result.ToString() + " Access:" + access + " Share:" + share + " Path:" + path);
+							logger.Info("Is Locked Server (shared, " + serverLockDiscovery.LockFileAccess + ")@" + infoId + "/" + result.ToString() + " Access:" + access + " Share:" + share + " Path:" + path);
 							return result;
 						} else {
 							logger.Info("Is Locked@" + infoId + "/" + result.ToString() + " Scope:" + (info != null ? info.LockScope.ToString() : "Null") + " Access:" + access + " Share:" + share + " Path:" + path);
@@ -336,7 +336,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 		/// request. If the server already reports a lock, it is recorded as held elsewhere and is
 		/// not queued.
 		/// </summary>
-		public ExtendLockDiscovery Lock(ExtendLockDiscovery severLockDiscovery, string path, LockScope lockScope, LockFileAccess access, LockFileShare share, ulong infoId, uint processId) {
+		public ExtendLockDiscovery Lock(ExtendLockDiscovery serverLockDiscovery, string path, LockScope lockScope, LockFileAccess access, LockFileShare share, ulong infoId, uint processId) {
 			lock (syncRoot) {
 				LockInfo info = null;
 				if (!lockMap.TryGetValue(path, out info)) {
@@ -348,10 +348,10 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 				// Scope, access and share are kept from the first locker; later calls only raise
 				// the count.
 				if (info.Count == 0) {
-					if (severLockDiscovery != null) {
+					if (serverLockDiscovery != null) {
 						info.Add();
 						info.LockedAnotherServer = true;
-						info.LockDiscovery = severLockDiscovery;
+						info.LockDiscovery = serverLockDiscovery;
 						logger.Info("item.LockedAnotherServer@" + infoId);
 					} else {
 						info.Add();

@@ -8,7 +8,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Launcher
         private long prevsentsize = 0;
         private long totalbytes = 0;
         private int sleeptimes = 0;
-        public long TotalFiles
+        public long TotalBytes
         {
             get
             {
@@ -27,7 +27,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Launcher
             return false;
         }
 
-        public void SetTotalFiles(long totalbytes)
+        public void SetTotalBytes(long totalbytes)
         {
             this.totalbytes = totalbytes;
         }
