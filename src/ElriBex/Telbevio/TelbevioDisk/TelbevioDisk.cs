@@ -3383,7 +3383,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
             {
                 try
                 {
-                    int pos = davOldname.IndexOf("ごみ箱");
+                    int pos = davOldname.IndexOf(Common.Constants.TRASH_BOX_FOLDER_NAME);
                     if (pos != -1)
                     {
                         // pos - 1 drops the slash before the trash name, so p is the parent
@@ -3392,12 +3392,12 @@ namespace ElriBex.Telbevio.TelbevioDisk
                         string fnType = cacheCtl.GetFolderType(p);
                         if (fnType == "user" || fnType == "group")
                         {
-                            if (davOldname.Substring(pos) == "ごみ箱")
+                            if (davOldname.Substring(pos) == Common.Constants.TRASH_BOX_FOLDER_NAME)
                             {
                                 TelbevioDiskForm.ShowToolTip(String.Format(ResourceMessage.GetMessage(typeof(TelbevioDisk), 16)), ResourceMessage.GetMessage(typeof(TelbevioDisk), 17), ToolTipIcon.Error, logger);
                                 return -5;
                             }
-                            else if (davOldname.Substring(pos) == "ごみ箱/desktop.ini")
+                            else if (davOldname.Substring(pos) == Common.Constants.TRASH_BOX_FOLDER_NAME + "/desktop.ini")
                             {
                                 TelbevioDiskForm.ShowToolTip(String.Format(ResourceMessage.GetMessage(typeof(TelbevioDisk), 16)), ResourceMessage.GetMessage(typeof(TelbevioDisk), 17), ToolTipIcon.Error, logger);
                                 return -5;
@@ -3771,27 +3771,27 @@ namespace ElriBex.Telbevio.TelbevioDisk
                 try
                 {
                     string davFilename = FileNameToDAVFullPath(filename);
-                    int pos = davFilename.IndexOf("ごみ箱");
+                    int pos = davFilename.IndexOf(Common.Constants.TRASH_BOX_FOLDER_NAME);
                     if (pos != -1)
                     {
                         string p = davFilename.Substring(0, pos - 1);
                         string fnType = cacheCtl.GetFolderType(p);
                         if (fnType == "user" || fnType == "group")
                         {
-                            if (davFilename.Substring(pos) == "ごみ箱")
+                            if (davFilename.Substring(pos) == Common.Constants.TRASH_BOX_FOLDER_NAME)
                             {
-                                throw new TrashBoxDeleteException("ごみ箱");
+                                throw new TrashBoxDeleteException(Common.Constants.TRASH_BOX_FOLDER_NAME);
                             }
-                            else if (davFilename.Substring(pos) == "ごみ箱/desktop.ini")
+                            else if (davFilename.Substring(pos) == Common.Constants.TRASH_BOX_FOLDER_NAME + "/desktop.ini")
                             {
                                 throw new TrashBoxDeleteException("desktop.ini");
                             }
-                            else if (davFilename.Length > pos + "ごみ箱".Length)
+                            else if (davFilename.Length > pos + Common.Constants.TRASH_BOX_FOLDER_NAME.Length)
                             {
                                 // The path lies inside the trash folder. Returning false sends the
                                 // caller to a permanent delete rather than moving the item back
                                 // into the trash.
-                                if (davFilename[pos + "ごみ箱".Length] == '/')
+                                if (davFilename[pos + Common.Constants.TRASH_BOX_FOLDER_NAME.Length] == '/')
                                 {
                                     return false;
                                 }
@@ -3832,7 +3832,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
 
                     if (userCollection == null) return false;
 
-                    string trashboxPath = userCollection + "/ごみ箱";
+                    string trashboxPath = userCollection + "/" + Common.Constants.TRASH_BOX_FOLDER_NAME;
 
                     bool hasDesktopIni = false;
 

@@ -514,7 +514,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 					for(int i=0;i<3;i++)
 					{
 						try{
-							retType=con.GetItemProperty(path,"foldertype","http://www.elribex.co.jp/telbevio/");
+							retType=con.GetItemProperty(path,"foldertype",WebDAVConnection.TELBEVIO_NAMESPACE);
 							break;
 						}catch(UnauthorizedException){
 							logger.Warn("GetFolderType UnauthorizedException "+path);

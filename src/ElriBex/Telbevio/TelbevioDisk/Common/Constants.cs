@@ -20,7 +20,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common
         {
             get
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\TELMETIA\\MeshStorage Client AP\\";
+                return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + APPLICATION_PATH + "\\";
             }
         }
 
@@ -28,7 +28,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common
         {
             get
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\TELMETIA\\MeshStorage Client AP\\";
+                return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + APPLICATION_PATH + "\\";
             }
         }
 

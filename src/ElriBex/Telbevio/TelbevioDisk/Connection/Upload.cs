@@ -456,7 +456,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 				}
 
 				// ボディストリームにファイルを登録
-				byte[] buff = new byte[65536];
+				byte[] buff = new byte[CacheControler.BUFFER_CLUSTER_SIZE];
 				int readByte = 0;
 				// With no end given the rest of the file is sent.
 				long size = fileSize - startBytes;
@@ -488,16 +488,16 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 					{
 						if (encryptStream != null)
 						{
-							next = encryptStream.Read(buff, tail, (int)Math.Min(65536 - tail, size));
+							next = encryptStream.Read(buff, tail, (int)Math.Min(CacheControler.BUFFER_CLUSTER_SIZE - tail, size));
 						}
 						else
 						{
-							next = localFileStream.Read(buff, tail, (int)Math.Min(65536 - tail, size));
+							next = localFileStream.Read(buff, tail, (int)Math.Min(CacheControler.BUFFER_CLUSTER_SIZE - tail, size));
 						}
 						
 						size = size - next;
 						tail = tail + next;
-						if (tail >= 65536)
+						if (tail >= CacheControler.BUFFER_CLUSTER_SIZE)
 						{
 							break;
 						}
@@ -514,7 +514,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Connection
 					// Each block sent is also written to the content cache under fragment number
 					// fpos when it fills that cluster of the file (or ends the file) and is not
 					// cipher text; reads fetch any other cluster from the server.
-					if (encryptStream == null && sentbyte == (long)fpos * 65536 && (readByte == 65536 || sentbyte + readByte == fileSize))
+					if (encryptStream == null && sentbyte == (long)fpos * CacheControler.BUFFER_CLUSTER_SIZE && (readByte == CacheControler.BUFFER_CLUSTER_SIZE || sentbyte + readByte == fileSize))
 					{
 						int index = cacheCtl.WriteToContentCache(serverPath, fpos, buff, readByte);
 						map.Set(fpos, index, readByte);
