@@ -447,8 +447,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Cache
 					// Marks the disk slot as recently used, so the LRU does not evict it first.
 					this.contentCacheDiskMap.Hit(fpos);
 
-					byte[] dataBuffer=null;
-					dataBuffer=(byte[])contentMemoryCache[path+"/"+index];
+					byte[] dataBuffer=(byte[])contentMemoryCache[path+"/"+index];
 
 					int rsize=0;
 					if(dataBuffer==null)

@@ -449,7 +449,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 					info.Path = newpath;
 					LockInfo newinfo = null;
 					if (lockMap.TryGetValue(newpath, out newinfo)) {
-						info.Marge(newinfo);
+						info.Merge(newinfo);
 					}
 					lockMap[newpath] = info;
 					lockMap.Remove(oldpath);
@@ -636,7 +636,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 		/// Takes over the other entry's count and zeroes it, so a queued copy of the other is
 		/// skipped by the renewal thread. A server lock from either side is kept.
 		/// </summary>
-		public void Marge(LockInfo other) {
+		public void Merge(LockInfo other) {
 			count = count + other.count;
 			other.count = 0;
 			if (other.ServerLock && !this.ServerLock) {

@@ -117,10 +117,9 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control
 
 			lock (syncRoot)
 			{
-				bool dummy = false;
 				// Any top-level name not registered as a server folder belongs to the local store,
 				// including names the server has not listed yet.
-				if (!topFolders.TryGetValue(parts[1], out dummy))
+				if (!topFolders.ContainsKey(parts[1]))
 				{
 					return true;
 				}
@@ -184,13 +183,13 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control
 			foreach (string virtfullpath in children)
 			{
 				Dokan.FileInformation file = new Dokan.FileInformation();
-				FileInfo dir = new FileInfo(virtfullpath);
+				FileInfo fileInfo = new FileInfo(virtfullpath);
 				file.FileName = Path.GetFileName(virtfullpath);
-				file.Attributes = dir.Attributes;
-				file.CreationTime = dir.CreationTime;
-				file.LastWriteTime = dir.LastWriteTime;
-				file.LastAccessTime = dir.LastAccessTime;
-				file.Length = dir.Length;
+				file.Attributes = fileInfo.Attributes;
+				file.CreationTime = fileInfo.CreationTime;
+				file.LastWriteTime = fileInfo.LastWriteTime;
+				file.LastAccessTime = fileInfo.LastAccessTime;
+				file.Length = fileInfo.Length;
 				logger.Debug("FindFiles VirtualStore:" + file.FileName);
 				files.Add(file);
 				addedfiles[virtfullpath] = FileType.Virtual;

@@ -117,15 +117,15 @@ namespace ElriBex.Telbevio.TelbevioDisk.Control {
 			lock (syncRoot) {
 				sw.WriteLine("[WriteFileInfo]");
 				foreach (string name in writeFileMap.Keys) {
-					WriteFileInfo lockInfo = writeFileMap[name];
-					sw.WriteLine(name + ":" + lockInfo);
+					WriteFileInfo writeFileInfo = writeFileMap[name];
+					sw.WriteLine(name + ":" + writeFileInfo);
 				}
 				sw.WriteLine("[UpdatedRecordMap]");
 				foreach (Dictionary<string, WriteFileInfo> map in updatedRecordMap.Keys) {
 					sw.WriteLine("----");
 					foreach (string name in map.Keys) {
-						WriteFileInfo lockInfo = map[name];
-						sw.WriteLine(name + ":" + lockInfo);
+						WriteFileInfo writeFileInfo = map[name];
+						sw.WriteLine(name + ":" + writeFileInfo);
 					}
 				}
 			}
