@@ -32,7 +32,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
         private string displayName;
         private string fullPath;
         private string davRoot;
-        private string settingFlie;
+        private string settingFile;
         private string serverRoot;
         private string clientCertificate;
         private bool useProxy;
@@ -129,7 +129,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
         /// ユーザがBasic認証を行ったかを示すフラグ
         /// </summary>
         public bool IsAuthentication { get { return isAuthentication; } set { this.isAuthentication = value; } }
-        public string SettingFile { get { return this.settingFlie; } set { this.settingFlie = value; } }
+        public string SettingFile { get { return this.settingFile; } set { this.settingFile = value; } }
         public string CERFile {
             get {return clientCertificate; }
             set {
@@ -222,7 +222,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
             if (!File.Exists(settingFile)) {
                 throw new FileNotFoundException(Common.Resource.ResourceMessage.GetMessage(typeof(DAVSetting), 2), settingFile);
             }
-            this.settingFlie = settingFile;
+            this.settingFile = settingFile;
 
             try {
                 reader = new StreamReader(settingFile);
@@ -261,7 +261,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                             // ログ出力設定
                             this.log.LogPath = data[1];
                         } else if (data[0] == "logoutput") {
-                            this.log.FileOption = (data[1].ToLower() == "true") ? true : false;
+                            this.log.FileOption = data[1].ToLower() == "true";
                         } else if (data[0] == "loglevel") {
                             try {
                                 this.log.Level = Convert.ToInt32(data[1]);
@@ -277,24 +277,24 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                         } else if (data[0] == "authtype") {
                             this.AuthInfo.AuthType = (AuthType)(int.Parse(data[1]));
                         } else if (data[0] == "isauthentication") {
-                            this.IsAuthentication = (data[1].ToLower() == "true") ? true : false;
+                            this.IsAuthentication = data[1].ToLower() == "true";
                         } else if (data[0] == "cerfile") {
                             this.clientCertificate = data[1];
                         } else if (data[0] == "expired") {
-                            this.policy.Expired = (data[1].ToLower() == "true") ? true : false;
+                            this.policy.Expired = data[1].ToLower() == "true";
                         } else if (data[0] == "untrustroot") {
-                            this.policy.UntrustRoot = (data[1].ToLower() == "true") ? true : false;
+                            this.policy.UntrustRoot = data[1].ToLower() == "true";
                         } else if (data[0] == "wrongusage") {
-                            this.policy.WrongUsage = (data[1].ToLower() == "true") ? true : false;
+                            this.policy.WrongUsage = data[1].ToLower() == "true";
                         } else if (data[0] == "proxy") {
                             // プロキシ
-                            this.UseProxy = (data[1].ToLower() == "true") ? true : false;
+                            this.UseProxy = data[1].ToLower() == "true";
                         } else if (data[0] == "autoproxy") {
-                            this.UseAutoProxy = (data[1].ToLower() == "true") ? true : false;
+                            this.UseAutoProxy = data[1].ToLower() == "true";
                         } else if (data[0] == "pacaddress") {
                             this.PacAddress = data[1];
                         } else if (data[0] == "proxyauth") {
-                            this.UseProxyAuth = (data[1].ToLower() == "true") ? true : false;
+                            this.UseProxyAuth = data[1].ToLower() == "true";
                         } else if (data[0] == "proxyaddress") {
                             this.ProxyAddress = data[1];
                         } else if (data[0] == "proxyusracc") {
@@ -312,28 +312,28 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                                 this.uploadDivideSize = Convert.ToInt64(data[1]);
                             } catch (Exception) { }
                         } else if (data[0] == "openwithoffice") {
-                            this.openWithOffice = (data[1].ToLower() == "true") ? true : false;
+                            this.openWithOffice = data[1].ToLower() == "true";
                         } else if (data[0] == "startup") {
                             // 起動時の挙動
-                            this.startup = (data[1].ToLower() == "true") ? true : false;
+                            this.startup = data[1].ToLower() == "true";
                         } else if (data[0] == "startupwait") {
                             this.startupwait = System.Convert.ToInt32(data[1]);
                         } else if (data[0] == "driveletter") {
                             this.driveletter = data[1];
                         } else if (data[0] == "networkdrive") {
-                            this.networkdrive = (data[1].ToLower() == "true") ? true : false;
+                            this.networkdrive = data[1].ToLower() == "true";
 
                         } else if (data[0] == "usetrashbox") {
                             // ローカルへファイルをダウンロードするとき、古いバージョンは削除するか
-                            this.useTrashBox = (data[1].ToLower() == "true") ? true : false;
+                            this.useTrashBox = data[1].ToLower() == "true";
                         } else if (data[0] == "trashboxexpire") {
                             this.trashBoxExpire = Convert.ToInt32(data[1]);
                         } else if (data[0] == "temporarypath") {
                             this.temporaryPath = data[1];
                         } else if (data[0] == "showuserid") {
-                            this.showUserID = (data[1].ToLower() == "true") ? true : false;
+                            this.showUserID = data[1].ToLower() == "true";
                         } else if (data[0] == "usertolower") {
-                            this.userToLower = (data[1].ToLower() == "true") ? true : false;
+                            this.userToLower = data[1].ToLower() == "true";
                         } else if (data[0] == "optionstimeout") {
                             try {
                                 this.optionsTimeout = Convert.ToInt32(data[1]);
@@ -470,7 +470,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
         /// 設定をファイルへ保存する
         /// </summary>
         public void Save() {
-            Save(settingFlie);
+            Save(settingFile);
         }
 
         /// <summary>
@@ -492,8 +492,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
             bool retryAuthentication = false;
             bool retryProxyAuth = false;
             AuthInfomation tmpAuthInfo = this.AuthInfo;
-            AuthInfomation tmpProxyAuthInfo = new AuthInfomation();
-            tmpProxyAuthInfo = this.ProxyAuth;
+            AuthInfomation tmpProxyAuthInfo = this.ProxyAuth;
 
             policy.ServerURL = FullPath;
             while (true) {
@@ -506,7 +505,7 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                     throw new NullReferenceException("LogManagerがnull");
                 }
                 try {
-                    WebDAVConnection connectin = null;
+                    WebDAVConnection connection = null;
 
                     if (this.UseProxy) {
                         // プロキシ使用
@@ -516,39 +515,38 @@ namespace ElriBex.Telbevio.TelbevioDisk.Common {
                             return null;
                         } else {
                             WebProxy proxy = new WebProxy(proxyAddress);
-                            proxy = new WebProxy(proxyAddress);
                             if (this.ProxyAuth.UsrAcc.Length > 0) {
                                 // プロキシ認証を使用
                                 proxy.Credentials = new NetworkCredential(tmpProxyAuthInfo.UsrAcc, tmpProxyAuthInfo.Password);
                             }
-                            connectin = new WebDAVConnection(this.Policy, this.LogManager, proxy, this.DisplayName);
+                            connection = new WebDAVConnection(this.Policy, this.LogManager, proxy, this.DisplayName);
                         }
                     } else {
                         // プロキシ非対応
-                        connectin = new WebDAVConnection(this.Policy, this.LogManager, this.DisplayName);
+                        connection = new WebDAVConnection(this.Policy, this.LogManager, this.DisplayName);
                     }
                     // 暗号化鍵追加
                     if ((this.EncryptKey != null) && (this.EncryptKey.Length > 0)) {
-                        connectin.EncryptKey = this.EncryptKey;
+                        connection.EncryptKey = this.EncryptKey;
                     }
-                    connectin.HttpVersion = this.UseHttpVersion;
-                    connectin.UserToLower = (this.UserToLower);
+                    connection.HttpVersion = this.UseHttpVersion;
+                    connection.UserToLower = this.UserToLower;
 
                     if (authentication) {
                         // 既に認証を必要とされた場合は最初から認証を行います
-                        connectin.AddCredential(tmpAuthInfo);
+                        connection.AddCredential(tmpAuthInfo);
                     }
 
-                    if (connectin.IsDAVServer(FullPath) == false) {
+                    if (connection.IsDAVServer(FullPath) == false) {
                         MessageBox.Show(Common.Resource.ResourceMessage.GetMessage(typeof(DAVSetting), 10), Common.Resource.ResourceMessage.GetMessage(typeof(DAVSetting), 11), MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return null;
                     }
 
                     // 接続
-                    string path = connectin.ReplaceUserPath(FullPath);
+                    string path = connection.ReplaceUserPath(FullPath);
                     System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
                     System.Xml.XmlNode multistatus = null;
-                    response = connectin.GetCollectionProperty(path);
+                    response = connection.GetCollectionProperty(path);
                     responseStream = response.GetResponseStream();
                     xmldoc.Load(responseStream);
                     responseStream.Close();
