@@ -409,10 +409,10 @@ namespace ElriBex.Telbevio.TelbevioDisk
             }
 
             WebDAVResourceCache metaroot = null;
-            string fntype = cacheCtl.GetFolderType(target);
+            string folderType = cacheCtl.GetFolderType(target);
             // For root or primary mounts, the top-level listing is taken once here so the virtual
             // store knows which top folder names are real.
-            if (fntype == "root" || fntype == "primary")
+            if (folderType == "root" || folderType == "primary")
             {
                 virtualStoreCtl.Enable = true;
                 metaroot = new WebDAVResourceCache(true);
@@ -2765,18 +2765,18 @@ namespace ElriBex.Telbevio.TelbevioDisk
 
             try
             {
-                string qs = setting.FullPath;
+                string quotaPath = setting.FullPath;
                 // A root mount asks for the quota of the user's own folder, or the primary folder
                 // when one is set.
                 if (cacheCtl.GetFolderType(setting.FullPath) == "root")
                 {
                     if (String.IsNullOrEmpty(con.Primary))
                     {
-                        qs = WebDAVConnection.RemoveLastSlash(setting.FullPath) + "/" + con.User;
+                        quotaPath = WebDAVConnection.RemoveLastSlash(setting.FullPath) + "/" + con.User;
                     }
                     else
                     {
-                        qs = WebDAVConnection.RemoveLastSlash(setting.FullPath) + "/" + con.Primary;
+                        quotaPath = WebDAVConnection.RemoveLastSlash(setting.FullPath) + "/" + con.Primary;
                     }
                 }
                 string response = null;
@@ -2786,8 +2786,8 @@ namespace ElriBex.Telbevio.TelbevioDisk
                 {
                     try
                     {
-                        serverFolderCtl.Enter(qs, 0);
-                        response = con.GetQuotaString(qs);
+                        serverFolderCtl.Enter(quotaPath, 0);
+                        response = con.GetQuotaString(quotaPath);
                         break;
                     }
                     catch (UnauthorizedException)
@@ -2843,7 +2843,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                     }
                     catch (Exception e)
                     {
-                        logger.Error("GetDiskFreeSpace Error:" + qs);
+                        logger.Error("GetDiskFreeSpace Error:" + quotaPath);
                         logger.Error(e, e);
                         freeBytesAvailable = 0;
                         totalBytes = 0;
@@ -2852,21 +2852,21 @@ namespace ElriBex.Telbevio.TelbevioDisk
                     }
                     finally
                     {
-                        serverFolderCtl.Exit(qs, true, 0, 4);
+                        serverFolderCtl.Exit(quotaPath, true, 0, 4);
                     }
                 }
                 string[] vs = response.Split('/');
-                ulong u = 0;
-                ulong t = 0;
+                ulong used = 0;
+                ulong total = 0;
                 // The quota reply is "used/total/..." and needs at least three parts; fewer falls
                 // back to the local system drive.
                 if (vs.Length > 2)
                 {
-                    UInt64.TryParse(vs[0], out u);
-                    UInt64.TryParse(vs[1], out t);
-                    freeBytesAvailable = t - u;
-                    totalBytes = t;
-                    totalFreeBytes = t - u;
+                    UInt64.TryParse(vs[0], out used);
+                    UInt64.TryParse(vs[1], out total);
+                    freeBytesAvailable = total - used;
+                    totalBytes = total;
+                    totalFreeBytes = total - used;
                 }
                 else
                 {
@@ -2878,8 +2878,8 @@ namespace ElriBex.Telbevio.TelbevioDisk
                         freeBytesAvailable = (ulong)Math.Max(d.AvailableFreeSpace - 1024 * 1024 * 100, 0);
                         totalFreeBytes = freeBytesAvailable;
                         totalBytes = (ulong)d.TotalSize;
-                        t = totalBytes;
-                        u = t - totalFreeBytes;
+                        total = totalBytes;
+                        used = total - totalFreeBytes;
                     }
                     catch (Exception ea)
                     {
@@ -2891,7 +2891,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                 }
                 lock (cacheCtl.MetaData.SyncRoot)
                 {
-                    cacheCtl.MetaData[DISK_FREE_SPACE] = new DiskSpaceCache(u, t);
+                    cacheCtl.MetaData[DISK_FREE_SPACE] = new DiskSpaceCache(used, total);
                 }
                 return 0;
 
@@ -3389,8 +3389,8 @@ namespace ElriBex.Telbevio.TelbevioDisk
                         // pos - 1 drops the slash before the trash name, so p is the parent
                         // collection. Example: ".../user1/ごみ箱/a" gives ".../user1".
                         string p = davOldname.Substring(0, pos - 1);
-                        string fnType = cacheCtl.GetFolderType(p);
-                        if (fnType == "user" || fnType == "group")
+                        string folderType = cacheCtl.GetFolderType(p);
+                        if (folderType == "user" || folderType == "group")
                         {
                             if (davOldname.Substring(pos) == Common.Constants.TRASH_BOX_FOLDER_NAME)
                             {
@@ -3775,8 +3775,8 @@ namespace ElriBex.Telbevio.TelbevioDisk
                     if (pos != -1)
                     {
                         string p = davFilename.Substring(0, pos - 1);
-                        string fnType = cacheCtl.GetFolderType(p);
-                        if (fnType == "user" || fnType == "group")
+                        string folderType = cacheCtl.GetFolderType(p);
+                        if (folderType == "user" || folderType == "group")
                         {
                             if (davFilename.Substring(pos) == Common.Constants.TRASH_BOX_FOLDER_NAME)
                             {
@@ -3817,12 +3817,12 @@ namespace ElriBex.Telbevio.TelbevioDisk
                         {
                             sb.Append("/");
                             sb.Append(paths[i]);
-                            string ft = cacheCtl.GetFolderType(sb.ToString());
-                            if (ft == "")
+                            string folderType = cacheCtl.GetFolderType(sb.ToString());
+                            if (folderType == "")
                             {
                                 return false;
                             }
-                            if (ft == "user" || ft == "group")
+                            if (folderType == "user" || folderType == "group")
                             {
                                 userCollection = sb.ToString();
                                 break;
@@ -3853,12 +3853,12 @@ namespace ElriBex.Telbevio.TelbevioDisk
 
                                 // The desktop.ini content goes into a system temp file first,
                                 // because Upload reads from a local path.
-                                string t = System.IO.Path.GetTempFileName();
-                                System.IO.FileStream f = new System.IO.FileStream(t, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
+                                string tempPath = System.IO.Path.GetTempFileName();
+                                System.IO.FileStream f = new System.IO.FileStream(tempPath, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
                                 byte[] data = Encoding.UTF8.GetBytes("[.ShellClassInfo]\r\nIconFile=%SystemRoot%\\system32\\shell32.dll\r\nIconIndex=32\r\nIconResource=%SystemRoot%\\system32\\SHELL32.dll,32\r\n");
                                 f.Write(data, 0, data.Length);
                                 f.Close();
-                                Upload desktopIniUpload = new Upload(t, trashboxPath + "/desktop.ini", 0, -1, con.CertificatePolicy, con.LogManager, con.Credential, con.Proxy, true, false, con.UploadDivideSize, con.LastCookie, cacheCtl, con, null, DateTime.Now, DateTime.Now, logger);
+                                Upload desktopIniUpload = new Upload(tempPath, trashboxPath + "/desktop.ini", 0, -1, con.CertificatePolicy, con.LogManager, con.Credential, con.Proxy, true, false, con.UploadDivideSize, con.LastCookie, cacheCtl, con, null, DateTime.Now, DateTime.Now, logger);
                                 desktopIniUpload.EncryptKey = con.EncryptKey;
                                 desktopIniUpload.HttpVersion = con.HttpVersion;
                                 desktopIniUpload.Lang = TelbevioDiskForm.Lang;
@@ -3900,7 +3900,7 @@ namespace ElriBex.Telbevio.TelbevioDisk
                                 {
                                     continue;
                                 }
-                                File.Delete(t);
+                                File.Delete(tempPath);
                                 hasDesktopIni = true;
                             }
                             break;
